@@ -1,0 +1,455 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Linq;
+using System.Threading.Tasks;
+using NationalInstruments.CommonModel;
+using NationalInstruments.Compiler;
+using NationalInstruments.Compiler.SemanticAnalysis;
+using NationalInstruments.Core;
+using NationalInstruments.Dfir;
+using NationalInstruments.Dfir.Plugin;
+using NationalInstruments.DataTypes;
+using NationalInstruments.Ivi.LabVIEW.Common;
+
+namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
+{
+    /// <summary>
+    /// Custom cINR module example for creating new IVI sessions.
+    /// </summary>
+    public sealed class IviNewSessionNodeDfirPlugin : PluginNode
+    {
+        /// <summary>
+        /// Null unless a dependency-taking constructor received a non-null sequence; Dependencies
+        /// maps null to an empty sequence.
+        /// </summary>
+        private IReadOnlyList<DfirDependency> _dependencies;
+
+        /// <summary>
+        /// Stays Void until set through RefnumType; type propagation falls back to it when
+        /// IviSessionIn is unwired.
+        /// </summary>
+        private NIType _refnumType = NITypes.Void;
+
+        #region Terminal Identifiers
+
+        /// <summary>
+        /// These identifiers must match the terminal names in GetTerminalInfo and the keys
+        /// DecomposeAsync passes to the terminal associator.
+        /// </summary>
+        internal static string IviSessionInTerminalIdentifier = "IviSessionIn";
+
+        internal static string ErrorInTerminalIdentifier = "error in";
+
+        internal static string ResourceNameTerminalIdentifier = "ResourceName";
+
+        internal static string IviSessionHandleTerminalIdentifier = "IviSessionHandle";
+
+        internal static string IviSessionOutTerminalIdentifier = "IviSessionOut";
+
+        internal static string ErrorOutTerminalIdentifier = "error out";
+
+        #endregion
+
+        #region Constructors
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="IviNewSessionNodeDfirPlugin" /> class.
+        /// This constructor should only be called from CreateAutoPlaceholder.
+        /// </summary>
+        /// <param name="parentNode">The parent node of the new node.</param>
+        /// <param name="terminalInfo">The terminals the copy constructor created.</param>
+        public IviNewSessionNodeDfirPlugin(Node parentNode, PluginNodeTerminalInfo terminalInfo)
+            : base(parentNode, terminalInfo)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="IviNewSessionNodeDfirPlugin" /> class.
+        /// This constructor should only be called from CreateDfirPluginFromXElement or ClassRegistration.
+        /// </summary>
+        /// <param name="parentNode">The parent node of the new node.</param>
+        /// <param name="nodeInfo">User-serialized data.</param>
+        /// <param name="dependencies">A file dependency which is common to the entire project.</param>
+        public IviNewSessionNodeDfirPlugin(Node parentNode, CommonPluginNodeInfo nodeInfo, IEnumerable<DfirDependency> dependencies)
+            : base(parentNode, nodeInfo, dependencies)
+        {
+            // Copied into a list so later changes to the caller's sequence do not reach this node;
+            // a null argument leaves the field null.
+            _dependencies = dependencies?.ToList();
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="IviNewSessionNodeDfirPlugin" /> class.
+        /// This constructor is used to create instances through DFIR copy/paste.
+        /// </summary>
+        /// <param name="parentNode">The parent node of the new node.</param>
+        /// <param name="nodeToCopy">The node to copy.</param>
+        /// <param name="nodeCopyInfo">The copy info. See DoesParentSupportNodeCopyInfo on Node.</param>
+        public IviNewSessionNodeDfirPlugin(Node parentNode, IviNewSessionNodeDfirPlugin nodeToCopy, NodeCopyInfo nodeCopyInfo)
+            : base(parentNode, nodeToCopy, nodeCopyInfo)
+        {
+            // The base constructor receives nodeToCopy as is; only the fields this class adds are
+            // copied here, and a null source keeps the defaults.
+            if (nodeToCopy != null)
+            {
+                _refnumType = nodeToCopy._refnumType;
+                // A fresh list, so the copy and the original never share one mutable dependency
+                // list.
+                _dependencies = nodeToCopy._dependencies?.ToList();
+            }
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="IviNewSessionNodeDfirPlugin" /> class.
+        /// This constructor is used when instances are created from the Primitive palettes.
+        /// </summary>
+        /// <param name="parentNode">The parent node of the new node.</param>
+        /// <param name="terminalInfos">The terminals the copy constructor has created.</param>
+        /// <param name="refnumType">Type used by the refnum terminal.</param>
+        /// <param name="dependencies">A list of file dependencies, which are common to the entire project. Optional.</param>
+        public IviNewSessionNodeDfirPlugin(Node parentNode, PluginNodeTerminalInfo terminalInfos, NIType refnumType, IEnumerable<DfirDependency> dependencies)
+            : base(parentNode, terminalInfos, dependencies)
+        {
+            // The terminals start as Void; this type becomes the session type when nothing is
+            // wired to IviSessionIn.
+            RefnumType = refnumType;
+            _dependencies = dependencies?.ToList();
+        }
+        #endregion Constructors
+
+        /// <summary>
+        /// Called when new instances of this DFIR Plugin node are place from a palette
+        /// </summary>
+        internal static IviNewSessionNodeDfirPlugin Create(Diagram diagram)
+        {
+            // RefnumType stays Void and Dependencies stays empty for nodes built this way.
+            return new IviNewSessionNodeDfirPlugin(diagram, GetTerminalInfo());
+        }
+
+        /// <summary>
+        /// Called when new instances of this DFIR Plugin node are place from a palette
+        /// </summary>
+        /// <returns>The new instance.</returns>
+        internal static IviNewSessionNodeDfirPlugin Create(Diagram diagram, NIType dataType, IEnumerable<DfirDependency> dependencies)
+        {
+            return new IviNewSessionNodeDfirPlugin(diagram, GetTerminalInfo(), dataType, dependencies);
+        }
+
+        /// <summary>
+        /// Terminal order here is relied on by the index-based terminal properties: inputs 0 to 3,
+        /// then IviSessionOut at 4 and error out at 5. Reordering this list silently swaps
+        /// terminals.
+        /// </summary>
+        private static PluginNodeTerminalInfo GetTerminalInfo()
+        {
+            // create terminals
+            var terminalInfos = new PluginNodeTerminalInfo(new List<CommonPluginNodeTerminalInfo>
+                                                           {
+                                                               new CommonPluginNodeTerminalInfo()
+                                                               {
+                                                                   // Void is a placeholder; DoTypePropagationAsync
+                                                                   // replaces it with either the wired refnum type or
+                                                                   // RefnumType.
+                                                                   Name = IviSessionInTerminalIdentifier,
+                                                                   Direction = Direction.Input,
+                                                                   DataType = NITypes.Void
+                                                               },
+                                                               new CommonPluginNodeTerminalInfo()
+                                                               {
+                                                                   Name = ErrorInTerminalIdentifier,
+                                                                   Direction = Direction.Input,
+                                                                   DataType = NITypes.Error
+                                                               },
+                                                               new CommonPluginNodeTerminalInfo()
+                                                               {
+                                                                   Name = ResourceNameTerminalIdentifier,
+                                                                   Direction =
+                                                                       Direction.Input,
+                                                                   DataType = NITypes.String
+                                                               },
+                                                               new CommonPluginNodeTerminalInfo()
+                                                               {
+                                                                   Name = IviSessionHandleTerminalIdentifier,
+                                                                   Direction = Direction.Input,
+                                                                   DataType = NITypes.UInt32
+                                                               },
+                                                               new CommonPluginNodeTerminalInfo()
+                                                               {
+                                                                   Name = IviSessionOutTerminalIdentifier,
+                                                                   Direction = Direction.Output,
+                                                                   DataType = NITypes.Void
+                                                               },
+                                                               new CommonPluginNodeTerminalInfo()
+                                                               {
+                                                                   Name = ErrorOutTerminalIdentifier,
+                                                                   Direction = Direction.Output,
+                                                                   DataType = NITypes.Error
+                                                               }
+                                                           });
+            return terminalInfos;
+        }
+
+        #region Properties
+
+        /// <summary>
+        /// Gets the IviSession in Terminal
+        /// </summary>
+        public Terminal IviSessionInTerminal
+        {
+            // Index-based lookup, valid only while the order in GetTerminalInfo holds.
+            get { return Terminals.ElementAt(0); }
+        }
+
+       /// <summary>
+        /// Gets the Error In Terminal.
+        /// </summary>
+        public Terminal ErrorInTerminal
+        {
+            get { return Terminals.ElementAt(1); }
+        }
+
+        /// <summary>
+        /// Gets the ResourceName Terminal.
+        /// </summary>
+        public Terminal ResourceNameTerminal
+        {
+            get { return Terminals.ElementAt(2); }
+        }
+
+        /// <summary>
+        /// Gets the IviSessionHandle Terminal.
+        /// </summary>
+        public Terminal IviSessionHandleTerminal
+        {
+            get { return Terminals.ElementAt(3);  }
+        }
+        /// <summary>
+        /// Index 4, matching the first output declared in GetTerminalInfo.
+        /// </summary>
+        public Terminal IviSessionOutTerminal
+        {
+            get { return Terminals.ElementAt(4); }
+        }
+        /// <summary>
+        /// Index 5, matching the last entry in GetTerminalInfo.
+        /// </summary>
+        public Terminal ErrorOutTerminal
+        {
+            get { return Terminals.ElementAt(5); }
+        }
+        /// <summary>
+        /// Gets or sets the type of the refnum terminal.
+        /// </summary>
+        public NIType RefnumType
+        {
+            get { return _refnumType; }
+            set { _refnumType = value; }
+        }
+
+        /// <summary>
+        /// Gets the dependencies.
+        /// </summary>
+        /// <value>The dependencies.</value>
+        public override IEnumerable<DfirDependency> Dependencies
+        {
+            // Never returns null, even when no dependency list was supplied.
+            get { return _dependencies ?? Enumerable.Empty<DfirDependency>(); }
+        }
+
+        #endregion
+        #region IDiagramObject
+        /// <summary>
+        /// Goes through the copy constructor so RefnumType and the dependency list carry over to
+        /// the pasted node.
+        /// </summary>
+        protected override Node CopyNodeInto(Node newParentNode, NodeCopyInfo copyInfo)
+        {
+            return new IviNewSessionNodeDfirPlugin(newParentNode, this, copyInfo);
+        }
+
+        #endregion IDiagramObject
+
+        #region IPluginNode
+
+        /// <summary>
+        /// Late decomposition means DecomposeAsync runs after type propagation has fixed the
+        /// session types that the tunnels and constants below read.
+        /// </summary>
+        public override DecomposeStrategy DecomposeWhen(ISemanticAnalysisTargetInfo targetInfo)
+        {
+            return DecomposeStrategy.Late;
+        }
+        #endregion IPluginNode
+
+        #region Compilation Methods
+        
+        /// <summary>
+        /// The session output always takes whatever type the session input ends up with, so the
+        /// node passes one refnum type straight through.
+        /// </summary>
+        public override Task DoTypePropagationAsync(ITypePropagationAccessor typePropagationAccessor, CompileCancellationToken cancellationToken)
+        {
+            if(SemanticAnalysisTools.TestRequiredTerminalConnected(IviSessionInTerminal))
+            {
+                // Only IVI refnum types are accepted on the session input; any other wired type
+                // gets a type-conflict message and leaves both terminal types unchanged.
+                if (UdrClassValidation.IsIviRefnumType(IviSessionInTerminal.ConnectedTerminal.DataType))
+                {
+                    SemanticAnalysisTools.PullInputType(IviSessionInTerminal);
+                    IviSessionOutTerminal.DataType = IviSessionInTerminal.DataType;
+                }
+                else
+                {
+                    DfirMessageHelper.SetDfirMessage(IviSessionInTerminal, TerminalUserMessages.CreateTypeConflictMessage(IviSessionInTerminal.ConnectedTerminal.DataType, IviSessionInTerminal.DataType));
+                }
+            }
+            else
+            {
+                // With nothing wired in, the node's own RefnumType decides the session type, which
+                // may still be Void if it was never set.
+                IviSessionInTerminal.DataType = RefnumType;
+                IviSessionOutTerminal.DataType = IviSessionInTerminal.DataType;
+
+            }
+            // Test required terminals
+            SemanticAnalysisTools.TestRequiredTerminalConnected(ResourceNameTerminal);
+            // Test required terminals
+            SemanticAnalysisTools.TestRequiredTerminalConnected(IviSessionHandleTerminal);
+
+            // Test recommended terminals
+            SemanticAnalysisTools.TestRecommendedTerminalConnected(IviSessionOutTerminal);
+
+            // Test recommended terminals passthroughs
+            SemanticAnalysisTools.TestRecommendedTerminalConnected(ErrorInTerminal);
+            // Error in and error out are only recommended, not required; an unwired error in is
+            // replaced during decomposition by a no-error constant.
+            SemanticAnalysisTools.TestRecommendedTerminalConnected(ErrorOutTerminal);
+
+            return AsyncHelpers.CompletedTask;
+        }
+
+        
+        /// <summary>
+        /// Builds a boolean case structure selected by the incoming error status. The false case
+        /// passes the error and the session straight through, and the other case calls
+        /// IviLv_NewSession. The tunnel terminals stand in for this node's terminals through the
+        /// associator.
+        /// </summary>
+        public override Task DecomposeAsync(Diagram diagram, DecompositionTerminalAssociator terminalAssociator, ISemanticAnalysisTargetInfo targetInfo, CompileCancellationToken cancellationToken)
+        {
+            Diagram sessionFalseCaseDiagram;
+            Diagram borderNodeDiagram;
+            // Create a new CaseStructure containing the Call Lib Node
+            CaseStructure caseStructure = CompilationUtility.CreateBooleanCaseStructure(diagram, out sessionFalseCaseDiagram, out borderNodeDiagram);
+
+            #region Create Tunnels
+
+            // Create the error status output tunnel.
+            Tunnel outerStatusTunnel = caseStructure.CreateTunnel(Direction.Output,
+                TunnelMode.Default,
+                NITypes.Error,
+                NITypes.Error);
+
+            // Create the error status input tunnel.
+            Tunnel innerStatusTunnel = caseStructure.CreateTunnel(Direction.Input,
+                TunnelMode.Default,
+                NITypes.Error,
+                NITypes.Error);
+
+            // Create the session output tunnel.
+            Tunnel outerHandleTunnel = caseStructure.CreateTunnel(Direction.Output,
+                TunnelMode.Default,
+                IviSessionOutTerminal.DataType,
+                IviSessionOutTerminal.DataType);
+
+            // Create the session input tunnel.
+            Tunnel innerHandleTunnel = caseStructure.CreateTunnel(Direction.Input,
+                TunnelMode.Default,
+                IviSessionInTerminal.DataType,
+                IviSessionInTerminal.DataType);
+
+            // Holds the status that drives the case selector.
+            Terminal errorBundledTerminal;
+            // Without a wired error in, a bundled no-error constant (status 0, code 0, empty
+            // source) supplies the status, so the session call still runs.
+            if (ErrorInTerminal.IsConnected)
+            {
+                errorBundledTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, innerStatusTunnel.GetOuterTerminal(), null);
+            }
+            else
+            {
+                Terminal constantTerminal = CompilationUtility.BundleError(diagram, 0, string.Empty, 0);
+                errorBundledTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, innerStatusTunnel.GetOuterTerminal(), constantTerminal);
+            }
+            // The error status selects the case, so IviLv_NewSession is reached only through the
+            // case that holds the call.
+            WiringHelpers.WireTogether(errorBundledTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.KeepSource);
+            terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, outerStatusTunnel.GetOuterTerminal());
+            // Create wire between the tunnels in the false case
+            WiringHelpers.WireTogether(innerStatusTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), outerStatusTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), SourceModelIdSource.KeepNone);
+            // The node's session terminals map onto the outer side of the tunnels, so the caller's
+            // wires land on the case structure after decomposition.
+            terminalAssociator.AssociateTerminalByIdentifier(IviSessionInTerminalIdentifier, innerHandleTunnel.GetOuterTerminal());
+            terminalAssociator.AssociateTerminalByIdentifier(IviSessionOutTerminalIdentifier, outerHandleTunnel.GetOuterTerminal());
+            WiringHelpers.WireTogether(innerHandleTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), outerHandleTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), SourceModelIdSource.KeepNone);
+
+            #endregion Create Tunnels
+
+            // Parameter order must match the native IviLv_NewSession signature; the ElementAt
+            // indices below depend on this exact order.
+            NativeMethodTypeBuilder nativeMethodTypeBuilder = CompilationUtility.CreateIviLvMethodInfo("IviLv_NewSession");
+            nativeMethodTypeBuilder.ReturnType = NITypes.Int32;
+            nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "name"); // ResourceName
+            nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "type name"); // RefnumTypeName
+            nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "class name");// RefnumClassName
+            // Declared Int16, but the constant wired to it is created as Int32.
+            nativeMethodTypeBuilder.AddParameter(NITypes.Int16, "is class"); // Is Class
+            nativeMethodTypeBuilder.AddParameter(NITypes.UInt32, "driver session"); // Driver Session
+            // Passed as a pointer to a handle, so the call can fill the refnum; its output drives
+            // the session output tunnel.
+            nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "refobj in"); // Refobj in
+            var niType = nativeMethodTypeBuilder.CreateType();
+            // Create MethodCall node
+            MethodCall methodCall = MethodCall.CreateNativeCallWithErrorTerminals(borderNodeDiagram, niType);
+            // Terminals must exist before GetTerminalInfo can look them up by parameter.
+            methodCall.UpdateTerminals();
+            // Indices 0 to 5 follow the AddParameter order above.
+            var resourceName = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(0));
+            var typeName = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(1));
+            var className = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(2));
+            var isClass = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(3));
+            var driverSession = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(4));
+            var refNumIn = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(5));
+            var methodReturnTerminal = methodCall.GetTerminalInfo(niType.GetReturnType());
+
+            // Associate Terminal Identifiers
+            terminalAssociator.AssociateTerminalByIdentifier(ResourceNameTerminalIdentifier, resourceName.Input);
+            // Constant with the Type Name
+            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, RefnumAttributes.GetRefnumUdrNamespace(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, typeName.Input, SourceModelIdSource.KeepNone); // Type Name
+            // Constant with the Class Name
+            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, RefnumAttributes.GetRefnumUdrClass(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, className.Input, SourceModelIdSource.KeepNone); // Class Name
+            // Constant True or False if the Class is an IVI Class or Standard UDR. 
+            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, UdrClassValidation.IsIviClass(IviSessionInTerminal.DataType) ? 1 : 0, NITypes.Int32).OutputTerminal, isClass.Input, SourceModelIdSource.KeepNone); // Is Class
+            // Associate Terminal Identifiers
+            terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, driverSession.Input); // Driver Session
+            // Wire Refnum In and Out
+            WiringHelpers.WireTogether(innerHandleTunnel.GetInnerTerminal(borderNodeDiagram.Index), refNumIn.Input, SourceModelIdSource.KeepNone);
+            // Session in and out share one refnum type here, so the by-reference parameter's
+            // output feeds the output tunnel directly.
+            WiringHelpers.WireTogether(outerHandleTunnel.GetInnerTerminal(borderNodeDiagram.Index), refNumIn.Output, SourceModelIdSource.KeepNone); // Inputs and Outputs match when its a NewSession node.
+            // Passthrough script error if it exists
+            Terminal statusTerminal;
+            // The native Int32 return and the incoming error are combined into one status that
+            // leaves through the error output tunnel.
+            CompilationUtility.ScriptErrorCaseStructure(borderNodeDiagram, methodReturnTerminal.Output, innerStatusTunnel.GetInnerTerminal(borderNodeDiagram.Index), out statusTerminal);
+
+            // Route Status output to Tunnel
+            WiringHelpers.WireTogether(statusTerminal, outerStatusTunnel.GetInnerTerminal(borderNodeDiagram.Index), SourceModelIdSource.KeepNone);
+
+            return AsyncHelpers.CompletedTask;
+        }
+        #endregion
+    }
+}
