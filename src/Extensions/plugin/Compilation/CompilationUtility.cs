@@ -129,11 +129,11 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             WiringHelpers.WireTogether (errCodeTerminal, errorSetterProperty.PropertyItems [1].Terminal, SourceModelIdSource.NoSourceModelId);
         }
 
-        internal static Terminal BundleError (Diagram diagram, int id, string text, int severity)
+        internal static Terminal BundleError (Diagram diagram, int code = 0, string source = "", int error = 0)
         {
-            // Only a severity of 1 sets status to true; any other value builds a non-error cluster
-            // with the given code and text.
-            ICluster errCluster = DataServices.CreateErrorCluster (severity == 1, id, text);
+            // Only an error of 1 sets status to true; any other value builds a non-error cluster
+            // with the given code and source. The defaults give the no-error cluster.
+            ICluster errCluster = DataServices.CreateErrorCluster (error == 1, code, source);
             var err = Constant.Create (diagram, errCluster, NITypes.Error);
             return err.OutputTerminal;
         }

@@ -159,10 +159,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                 else
                 {
                     // On an incompatible Type input the terminals are reset to RefnumType and a
-                    // wire-breaking warning is set on the Type terminal.
+                    // wire-breaking message that requires action is set on the Type terminal.
                     TypeTerminal.DataType = RefnumType;
                     IviSpecificRefnumTerminal.DataType = RefnumType;
-                    DfirMessageHelper.SetDfirMessage(TypeTerminal, MessageSeverity.Warning,
+                    DfirMessageHelper.SetDfirMessage(TypeTerminal, MessageSeverity.ActionRequired,
                             BuiltInMessageCategory.WireBreaking, IviDfirPluginErrorMessage.IviDowncastTypeIncompatibleError);
                 }
             }

@@ -30,11 +30,9 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
             // Size is set first because the output hotspot is placed at Width.
             Height = 40;
             Width = 40;
-            // Direction is from the wire's side: Output here is a left-side input, Input is a
-            // right-side output.
-            IviSessionTerminal = new NodeTerminal(Direction.Output, NITypes.Void, IviDeleteSessionNodeDfirPlugin.IviSessionTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0));
-            ErrorInTerminal = new NodeTerminal(Direction.Output, NITypes.Error, IviDeleteSessionNodeDfirPlugin.ErrorInTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 1));
-            ErrorOutTerminal = new NodeTerminal(Direction.Input, NITypes.Error, IviDeleteSessionNodeDfirPlugin.ErrorOutTerminalIdentifier,TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width, 1));
+            IviSessionTerminal = new NodeTerminal(Direction.Input, NITypes.Void, IviDeleteSessionNodeDfirPlugin.IviSessionTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0));
+            ErrorInTerminal = new NodeTerminal(Direction.Input, NITypes.Error, IviDeleteSessionNodeDfirPlugin.ErrorInTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 1));
+            ErrorOutTerminal = new NodeTerminal(Direction.Output, NITypes.Error, IviDeleteSessionNodeDfirPlugin.ErrorOutTerminalIdentifier,TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width, 1));
         }
 
         /// <summary>
@@ -75,7 +73,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         #region IDfirBuilderNodeProvider Members
 
         /// <inheritdoc/>
-        public Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
+        public NationalInstruments.Dfir.Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
         {
             // Get the type definition dependency for this node.  If the dependency doesn't exist, we get null.
             TypeDefinitionDependency dependency = Dependencies.FirstOrDefaultOfType<TypeDefinitionDependency>(this);

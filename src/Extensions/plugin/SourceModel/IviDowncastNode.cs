@@ -36,16 +36,14 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         {
             Height = 40;
             Width = 40;
-            // Left-side inputs use Direction.Output and right-side outputs use Direction.Input,
-            // from the wire's point of view.
-            IviClassRefnumTerminal = new NodeTerminal(Direction.Output, NITypes.Void, IviDowncastNodeDfirPlugin.IviClassRefnumTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0));
+            IviClassRefnumTerminal = new NodeTerminal(Direction.Input, NITypes.Void, IviDowncastNodeDfirPlugin.IviClassRefnumTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0));
             // Shares row 0 with the refnum input and is moved by the extra offsets so the two
             // hotspots do not overlap.
-            TypeTerminal = new NodeTerminal(Direction.Output, NITypes.Void, IviDowncastNodeDfirPlugin.TypeTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0,20,-3));
-            ErrorInTerminal = new NodeTerminal(Direction.Output, NITypes.Error, IviDowncastNodeDfirPlugin.ErrorInTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 1));
+            TypeTerminal = new NodeTerminal(Direction.Input, NITypes.Void, IviDowncastNodeDfirPlugin.TypeTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0,20,-3));
+            ErrorInTerminal = new NodeTerminal(Direction.Input, NITypes.Error, IviDowncastNodeDfirPlugin.ErrorInTerminalIdentifier,TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 1));
             // Placed at Width, so Width must be assigned before this line.
-            IviSpecificRefnumTerminal = new NodeTerminal(Direction.Input, NITypes.Void, IviDowncastNodeDfirPlugin.IviSpecificRefnumTerminalIdentifier,TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width));
-            ErrorOutTerminal = new NodeTerminal(Direction.Input, NITypes.Error, IviDowncastNodeDfirPlugin.ErrorOutTerminalIdentifier, TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width, 1));
+            IviSpecificRefnumTerminal = new NodeTerminal(Direction.Output, NITypes.Void, IviDowncastNodeDfirPlugin.IviSpecificRefnumTerminalIdentifier,TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width));
+            ErrorOutTerminal = new NodeTerminal(Direction.Output, NITypes.Error, IviDowncastNodeDfirPlugin.ErrorOutTerminalIdentifier, TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width, 1));
         }
 
         /// <summary>
@@ -87,7 +85,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         #region IDfirBuilderNodeProvider Members
 
         /// <inheritdoc/>
-        public Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
+        public NationalInstruments.Dfir.Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
         {
             // Get the type definition dependency for this node.  If the dependency doesn't exist, we get null.
             TypeDefinitionDependency dependency = Dependencies.FirstOrDefaultOfType<TypeDefinitionDependency>(this);

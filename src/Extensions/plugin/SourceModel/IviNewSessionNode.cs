@@ -36,16 +36,15 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         {
             Height = 40;
             Width = 40;
-            // Left inputs sit in rows 0 through 3 in this order; Output means data flows out of
-            // the wire into the node.
-            IviSessionInTerminal = new NodeTerminal(Direction.Output, NITypes.Void, IviNewSessionNodeDfirPlugin.IviSessionInTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0));
-            ErrorInTerminal = new NodeTerminal(Direction.Output, NITypes.Error, IviNewSessionNodeDfirPlugin.ErrorInTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 1));
-            ResourceNameTerminal = new NodeTerminal(Direction.Output, NITypes.String, IviNewSessionNodeDfirPlugin.ResourceNameTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 2));
+            // Left inputs sit in rows 0 through 3 in this order.
+            IviSessionInTerminal = new NodeTerminal(Direction.Input, NITypes.Void, IviNewSessionNodeDfirPlugin.IviSessionInTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 0));
+            ErrorInTerminal = new NodeTerminal(Direction.Input, NITypes.Error, IviNewSessionNodeDfirPlugin.ErrorInTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 1));
+            ResourceNameTerminal = new NodeTerminal(Direction.Input, NITypes.String, IviNewSessionNodeDfirPlugin.ResourceNameTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 2));
             // Unsigned 32-bit handle input.
-            IviSessionHandleTerminal = new NodeTerminal(Direction.Output, NITypes.UInt32, IviNewSessionNodeDfirPlugin.IviSessionHandleTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 3));
+            IviSessionHandleTerminal = new NodeTerminal(Direction.Input, NITypes.UInt32, IviNewSessionNodeDfirPlugin.IviSessionHandleTerminalIdentifier, TerminalHotspots.CreateInputTerminalHotspot(TerminalSize.Custom, 3));
             // The session output type starts as Void here.
-            IviSessionOutTerminal = new NodeTerminal(Direction.Input, NITypes.Void, IviNewSessionNodeDfirPlugin.IviSessionOutTerminalIdentifier, TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width));
-            ErrorOutTerminal = new NodeTerminal(Direction.Input, NITypes.Error, IviNewSessionNodeDfirPlugin.ErrorOutTerminalIdentifier, TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width, 1));
+            IviSessionOutTerminal = new NodeTerminal(Direction.Output, NITypes.Void, IviNewSessionNodeDfirPlugin.IviSessionOutTerminalIdentifier, TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width));
+            ErrorOutTerminal = new NodeTerminal(Direction.Output, NITypes.Error, IviNewSessionNodeDfirPlugin.ErrorOutTerminalIdentifier, TerminalHotspots.CreateOutputTerminalHotspot(TerminalSize.Custom, Width, 1));
         }
 
         /// <summary>
@@ -90,7 +89,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         #region IDfirBuilderNodeProvider Members
 
         /// <inheritdoc/>
-        public Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
+        public NationalInstruments.Dfir.Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
         {
             // Get the type definition dependency for this node.  If the dependency doesn't exist, we get null.
             TypeDefinitionDependency dependency = Dependencies.FirstOrDefaultOfType<TypeDefinitionDependency>(this);

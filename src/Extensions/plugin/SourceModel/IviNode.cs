@@ -1,4 +1,5 @@
 using NationalInstruments.SourceModel;
+using NationalInstruments.Core;
 using NationalInstruments.Ivi.LabVIEW.Common;
 using NationalInstruments.PanelCommon.SourceModel;
 using NationalInstruments.DataTypes;

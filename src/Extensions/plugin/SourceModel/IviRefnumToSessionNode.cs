@@ -141,7 +141,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         /// <summary>
         /// Build the DFIR node for the associated instance. This represents its contribution to the DFIR graph that the LabVIEW compiler builds.
         /// </summary>
-        public Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
+        public NationalInstruments.Dfir.Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
         {
             // The first type definition dependency may be null when none is linked; it is passed
             // on as is.

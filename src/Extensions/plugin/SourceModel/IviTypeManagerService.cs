@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
-using NationalInstruments.Ivi.LabVIEW.Common.SourceModel;
 using NationalInstruments.SharedControls.ViewModel;
 using NationalInstruments.SourceModel;
 using NationalInstruments.SourceModel.Envoys;

@@ -6,6 +6,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.ViewModel
     using NationalInstruments.Shell;
     using NationalInstruments.SourceModel;
     using NationalInstruments.VI.Design;
+    using System.ComponentModel.Composition;
 
     /// <summary>
     /// Creates the bridge between the IVI node models and their view models
