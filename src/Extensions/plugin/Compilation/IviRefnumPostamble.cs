@@ -29,9 +29,9 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             Diagram diagram = methodOutputTerminals["UDR_Session"].MethodTerminal.ParentDiagram;
             Diagram diagram1;
             Diagram diagram2;
-            // diagram1 is the frame used when the driver reported no error, and diagram2 is the
-            // frame that asks the driver for its error text.
-            CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out diagram1, out diagram2);
+            // The selector is True on an error, so the True frame (given first) is diagram2, which asks the
+            // driver for its error text, and the False frame is diagram1, used when there was no error.
+            CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out diagram2, out diagram1);
 
             Tunnel inErr = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
             Tunnel outStr = structure.CreateTunnel(Direction.Outgoing, TunnelMode.Unwired, NITypes.String, NITypes.String);
