@@ -34,8 +34,7 @@ namespace IviPlugin.Tests
             var call = Call(compiled, "IviLv_DeleteSessionByName");
             Assert.Same(Input(call, "name"), Associated(compiled, "IviSession").Single());
             Assert.Empty(Associated(compiled, "error in"));
-            var noError = AllNodes(compiled.Decomposition).OfType<Constant>().Single(c => c.DataType == NITypes.Error);
-            Assert.Equal(DataServices.CreateErrorCluster(false, 0, string.Empty), noError.Value);
+            Assert.Equal(DataServices.CreateErrorCluster(false, 0, string.Empty), NoErrorConstant(compiled).Value);
             Call(compiled, "IviLv_GetErrorMsg");
             Assert.Contains(Output(call, "return").Sinks, t => t.ParentNode is IsNotEqualTo0Primitive);
         }

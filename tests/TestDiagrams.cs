@@ -44,6 +44,9 @@ namespace IviPlugin.Tests
         /// <summary>The value of the constant wired to a terminal.</summary>
         public static object WiredConstant(Terminal sink) => ((Constant)sink.ConnectedTerminal.ParentNode).Value;
 
+        /// <summary>The error cluster constant that stands in for an unwired error in.</summary>
+        public static Constant NoErrorConstant(CompiledNode compiled) => AllNodes(compiled.Decomposition).OfType<Constant>().Single(c => c.Value is NationalInstruments.DataValues.ICluster);
+
         public static IEnumerable<Terminal> Associated(CompiledNode compiled, string identifier)
         {
             return compiled.Associator.Associations.Where(a => a.Key == identifier).Select(a => a.Value);
