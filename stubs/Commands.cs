@@ -127,26 +127,7 @@ namespace NationalInstruments.Core
     {
         private readonly object _lock = new object();
         private readonly List<Task> _activities = new List<Task>();
-        private readonly List<string> _names = new List<string>();
         private TaskCompletionSource<bool> _gate = NewGate(true);
-
-        /// <summary>The names of the activities scheduled so far.</summary>
-        public IReadOnlyList<string> ActivityNames
-        {
-            get { lock (_lock) { return _names.ToArray(); } }
-        }
-
-        /// <summary>The number of scheduled activities that have not ended.</summary>
-        public int PendingCount
-        {
-            get { lock (_lock) { return _activities.Count(t => !t.IsCompleted); } }
-        }
-
-        /// <summary>Activities held back since <see cref="HoldActivities"/> start only at <see cref="ReleaseActivities"/>.</summary>
-        public bool IsHeld
-        {
-            get { lock (_lock) { return !_gate.Task.IsCompleted; } }
-        }
 
         /// <summary>Holds back activities that have not started yet, and those scheduled from now on.</summary>
         public void HoldActivities()
@@ -195,7 +176,6 @@ namespace NationalInstruments.Core
             Task run = RunAsync(gate, activity, SynchronizationContext.Current);
             lock (_lock)
             {
-                _names.Add(activityName);
                 _activities.Add(run);
             }
             return run;

@@ -61,8 +61,6 @@ namespace NationalInstruments.Core
             _segments = segments.ToArray();
         }
 
-        public IReadOnlyList<string> Segments => _segments;
-
         public string Last => _segments.LastOrDefault();
 
         public bool Equals(QualifiedName other) => other != null && _segments.SequenceEqual(other._segments);

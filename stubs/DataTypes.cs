@@ -136,8 +136,6 @@ namespace NationalInstruments.DataTypes
 
         public bool IsPointer() => _data != null && _data.Kind == TypeKind.Pointer;
 
-        public RefnumOrTag GetRefnumOrTag() => _data?.RefnumOrTag ?? RefnumOrTag.Refnum;
-
         internal string UdrNamespace => _data?.UdrNamespace;
 
         public static bool operator ==(NIType left, NIType right) => left.Equals(right);

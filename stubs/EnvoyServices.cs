@@ -96,9 +96,6 @@ namespace NationalInstruments.SourceModel.Envoys
             _scope = scope;
         }
 
-        /// <summary>How many times every name was loaded.</summary>
-        public int LoadAllCount { get; private set; }
-
         /// <summary>
         /// Loads every type of the target, so that the unloaded ones join TypesOnTarget, and returns
         /// all their qualified names. Finishes asynchronously.
@@ -108,7 +105,6 @@ namespace NationalInstruments.SourceModel.Envoys
             await Task.Yield();
             TargetScopeService scope = options?.OwningScope ?? _scope;
             IReadOnlyList<QualifiedName> names = scope.LoadAllTypes();
-            LoadAllCount++;
             return names;
         }
     }

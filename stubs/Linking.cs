@@ -82,9 +82,6 @@ namespace NationalInstruments.Linking
         /// <summary>A change of the named properties of the definition.</summary>
         public static ExportsChangedData ForPropertyChange(params string[] propertyNames) => new ExportsChangedData(true, false, propertyNames);
 
-        /// <summary>The definition is no longer resolved.</summary>
-        public static ExportsChangedData ForUnresolve() => new ExportsChangedData(false, true, new string[0]);
-
         public bool IsForPropertyChange { get; }
 
         public bool IsForUnresolve { get; }

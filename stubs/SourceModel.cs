@@ -17,18 +17,15 @@ namespace NationalInstruments.SourceModel
 
     public sealed class ElementCreateInfo : IElementCreateInfo
     {
-        private ElementCreateInfo(bool isForLoad)
+        private ElementCreateInfo()
         {
-            IsForLoad = isForLoad;
         }
 
         /// <summary>A brand-new element.</summary>
-        public static ElementCreateInfo ForNew { get; } = new ElementCreateInfo(false);
+        public static ElementCreateInfo ForNew { get; } = new ElementCreateInfo();
 
         /// <summary>An element being loaded from a saved file.</summary>
-        public static ElementCreateInfo ForLoad { get; } = new ElementCreateInfo(true);
-
-        public bool IsForLoad { get; }
+        public static ElementCreateInfo ForLoad { get; } = new ElementCreateInfo();
     }
 
     /// <summary>A part of a model tree.</summary>
