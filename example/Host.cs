@@ -19,7 +19,8 @@ namespace IviPluginExample
         private Host(Assembly pluginAssembly)
         {
             PluginAssembly = pluginAssembly;
-            Container = new CompositionContainer(new TypeCatalog(XmlParserFactoryRegistry.LoadableTypes(pluginAssembly).Where(IsLoadable)));
+            // Thread-safe: test classes that share one host ask for exports in parallel.
+            Container = new CompositionContainer(new TypeCatalog(XmlParserFactoryRegistry.LoadableTypes(pluginAssembly).Where(IsLoadable)), true);
             Factories = new XmlParserFactoryRegistry(new[] { pluginAssembly });
         }
 
