@@ -62,7 +62,7 @@ namespace IviPluginExample
             if (!result.Messages.Any(m => m.IsError))
             {
                 result.Decomposition = Diagram.CreateRootDiagram();
-                result.Associator = new DecompositionTerminalAssociator();
+                result.Associator = new DecompositionTerminalAssociator(result.Decomposition);
                 dfirNode.DecomposeAsync(result.Decomposition, result.Associator, this, default(CompileCancellationToken)).Wait();
             }
             return result;

@@ -210,6 +210,10 @@ namespace NationalInstruments.Dfir
             {
                 throw new InvalidOperationException("Cannot wire " + first + " to " + second + ": both " + (first.IsSource ? "drive" : "take") + " data.");
             }
+            if (first.ParentDiagram != second.ParentDiagram)
+            {
+                throw new InvalidOperationException("Cannot wire " + first + " to " + second + ": a wire stays on one diagram; data crosses a structure's border through a tunnel.");
+            }
             if (first.IsSource)
             {
                 Terminal.Connect(first, second);
@@ -497,11 +501,22 @@ namespace NationalInstruments.Dfir
     public class DecompositionTerminalAssociator
     {
         private readonly List<KeyValuePair<string, Terminal>> _associations = new List<KeyValuePair<string, Terminal>>();
+        private readonly Diagram _diagram;
+
+        /// <summary>An associator for a decomposition into the given diagram.</summary>
+        public DecompositionTerminalAssociator(Diagram diagram)
+        {
+            _diagram = diagram;
+        }
 
         public IReadOnlyList<KeyValuePair<string, Terminal>> Associations => _associations;
 
         public void AssociateTerminalByIdentifier(string identifier, Terminal terminal)
         {
+            if (terminal.ParentDiagram != _diagram)
+            {
+                throw new InvalidOperationException(identifier + " is associated with " + terminal + ", which is not on the diagram of the decomposition: the node's wires can't reach it.");
+            }
             _associations.Add(new KeyValuePair<string, Terminal>(identifier, terminal));
         }
     }

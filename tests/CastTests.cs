@@ -15,9 +15,11 @@ namespace IviPlugin.Tests
         {
             var compiled = Compile("IviUpcastNode", "IviSpecificRefnum=Ag34401:IviDmm", "Type=IviDmm");
             var call = Call(compiled, "IviLv_Upcast");
-            Assert.Equal(new[] { Input(call, "name"), Input(call, "specific refobj") }, Associated(compiled, "IviSpecificRefnum"));
-            Assert.Contains(Input(call, "class refobj"), Associated(compiled, "Type"));
-            Assert.Contains(Output(call, "class refobj"), Associated(compiled, "IviClassRefnum"));
+            Terminal specific = Associated(compiled, "IviSpecificRefnum").Single();
+            Assert.Same(specific, Outside(Input(call, "name").ConnectedTerminal));
+            Assert.Same(specific, Outside(Input(call, "specific refobj").ConnectedTerminal));
+            Assert.Same(Associated(compiled, "Type").Single(), Outside(Input(call, "class refobj").ConnectedTerminal));
+            Assert.Same(Associated(compiled, "IviClassRefnum").Single(), Outside(Output(call, "class refobj").Sinks.Single()));
             Assert.Equal(Host.ParseType("IviDmm"), compiled.DfirNode.Terminals.Single(t => t.Identifier == "IviClassRefnum").DataType);
             Assert.Equal(DataServices.CreateErrorCluster(false, 0, string.Empty), NoErrorConstant(compiled).Value);
         }
@@ -28,9 +30,11 @@ namespace IviPlugin.Tests
             var compiled = Compile("IviDowncastNode", "IviClassRefnum=IviDmm", "Type=Ag34401:IviDmm");
             var call = Call(compiled, "IviLv_Downcast");
             Assert.Equal("Ag34401", WiredConstant(Input(call, "target prefix")));
-            Assert.Equal(new[] { Input(call, "name"), Input(call, "class refobj") }, Associated(compiled, "IviClassRefnum"));
-            Assert.Equal(new[] { Input(call, "specific refobj") }, Associated(compiled, "Type"));
-            Assert.Contains(Output(call, "specific refobj"), Associated(compiled, "IviSpecificRefnum"));
+            Terminal classRefnum = Associated(compiled, "IviClassRefnum").Single();
+            Assert.Same(classRefnum, Outside(Input(call, "name").ConnectedTerminal));
+            Assert.Same(classRefnum, Outside(Input(call, "class refobj").ConnectedTerminal));
+            Assert.Same(Associated(compiled, "Type").Single(), Outside(Input(call, "specific refobj").ConnectedTerminal));
+            Assert.Same(Associated(compiled, "IviSpecificRefnum").Single(), Outside(Output(call, "specific refobj").Sinks.Single()));
             Assert.Equal(DataServices.CreateErrorCluster(false, 0, string.Empty), NoErrorConstant(compiled).Value);
         }
 

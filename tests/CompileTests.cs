@@ -20,9 +20,9 @@ namespace IviPlugin.Tests
             Assert.Equal(System.Runtime.InteropServices.CallingConvention.StdCall, call.MethodType.GetCallingConvention());
             Assert.Equal("Ivi", WiredConstant(Input(call, "type name")));
             Assert.Equal("IviDmm", WiredConstant(Input(call, "class name")));
-            Assert.Equal(1, WiredConstant(Input(call, "is class")));
-            Assert.Same(Input(call, "name"), Associated(compiled, "ResourceName").Single());
-            Assert.Same(Input(call, "driver session"), Associated(compiled, "IviSessionHandle").Single());
+            Assert.Equal((short)1, WiredConstant(Input(call, "is class")));
+            Assert.Same(Outside(Input(call, "name").ConnectedTerminal), Associated(compiled, "ResourceName").Single());
+            Assert.Same(Outside(Input(call, "driver session").ConnectedTerminal), Associated(compiled, "IviSessionHandle").Single());
             Assert.IsType<PropertyNode>(Associated(compiled, "error in").Single().ParentNode);
             Assert.Equal(Host.ParseType("IviDmm"), compiled.DfirNode.Terminals.Single(t => t.Identifier == "IviSessionOut").DataType);
         }
@@ -32,11 +32,17 @@ namespace IviPlugin.Tests
         {
             var compiled = Compile("IviDeleteSessionNode", "IviSession=Ag34401:IviDmm");
             var call = Call(compiled, "IviLv_DeleteSessionByName");
-            Assert.Same(Input(call, "name"), Associated(compiled, "IviSession").Single());
+            Assert.Same(Outside(Input(call, "name").ConnectedTerminal), Associated(compiled, "IviSession").Single());
             Assert.Empty(Associated(compiled, "error in"));
             Assert.Equal(DataServices.CreateErrorCluster(false, 0, string.Empty), NoErrorConstant(compiled).Value);
-            Call(compiled, "IviLv_GetErrorMsg");
+            var getErrorMsg = Call(compiled, "IviLv_GetErrorMsg");
             Assert.Contains(Output(call, "return").Sinks, t => t.ParentNode is IsNotEqualTo0Primitive);
+            // The error frame takes the code from its tunnel for the message, the code field and the status.
+            Terminal code = Input(getErrorMsg, "errCode").ConnectedTerminal;
+            Assert.Same(Output(call, "return"), Outside(code).ConnectedTerminal);
+            var writer = getErrorMsg.ParentDiagram.Nodes.OfType<PropertyNode>().Single();
+            Assert.Same(code, writer.PropertyItems[1].Terminal.ConnectedTerminal);
+            Assert.Same(code, getErrorMsg.ParentDiagram.Nodes.OfType<IsLessThan0Primitive>().Single().InputTerminal.ConnectedTerminal);
         }
 
         [Fact]
@@ -46,8 +52,9 @@ namespace IviPlugin.Tests
             var call = Call(compiled, "IviLv_GetDriverSessionByName");
             Assert.True(call.MethodType.GetParameters().ElementAt(2).GetElementType().IsPointer());
             Assert.Equal(0u, WiredConstant(Input(call, "driver session")));
-            Assert.Equal(1, WiredConstant(Input(call, "is class")));
-            Assert.Same(Input(call, "name"), Associated(compiled, "IviSession").Single());
+            Assert.Equal((short)1, WiredConstant(Input(call, "is class")));
+            Assert.Same(Outside(Input(call, "name").ConnectedTerminal), Associated(compiled, "IviSession").Single());
+            Assert.Same(Outside(Output(call, "driver session").Sinks.Single()), Associated(compiled, "IviSessionHandle").Single());
             Assert.Equal(NITypes.UInt32, compiled.DfirNode.Terminals.Single(t => t.Identifier == "IviSessionHandle").DataType);
         }
 

@@ -36,7 +36,7 @@ namespace IviPlugin.Tests
             Assert.Same(initialize.ArrayOutTerminal, toString.ByteArrayInTerminal.ConnectedTerminal);
             Assert.Same(Output(lengthCall, "return"), initialize.GetDimensionSizeTerminal(0).ConnectedTerminal);
             var isClass = (Constant)Input(lookup, "is class").ConnectedTerminal.ParentNode;
-            Assert.Equal(1, isClass.Value);
+            Assert.Equal((short)1, isClass.Value);
         }
 
         [Fact]
@@ -66,8 +66,8 @@ namespace IviPlugin.Tests
 
             Assert.Same(accessor.ErrorOutTerminal, structure.Terminals.Single(t => t.Identifier == "selector").ConnectedTerminal);
             MethodCall getError = NativeCall(structure.Diagrams[errorFrame], "IviLv_DriverGetError");
-            Assert.Same(Output(accessor, "UDR_Session"), Input(getError, "name").ConnectedTerminal);
-            Assert.Equal(0, ((Constant)Input(getError, "is class").ConnectedTerminal.ParentNode).Value);
+            Assert.Same(Output(accessor, "UDR_Session"), TestDiagrams.Outside(Input(getError, "name").ConnectedTerminal).ConnectedTerminal);
+            Assert.Equal((short)0, ((Constant)Input(getError, "is class").ConnectedTerminal.ParentNode).Value);
             Assert.Equal("", ((Constant)structure.Diagrams[noErrorFrame].Nodes.Single()).Value);
 
             // The rewritten error, not the accessor's, is what the property node gives out.

@@ -41,8 +41,11 @@ namespace IviPlugin.Tests
 
         public static Terminal Output(Node node, string identifier) => node.Terminals.Single(t => t.Identifier == identifier && t.Direction == Direction.Output);
 
-        /// <summary>The value of the constant wired to a terminal.</summary>
-        public static object WiredConstant(Terminal sink) => ((Constant)sink.ConnectedTerminal.ParentNode).Value;
+        /// <summary>The value of the constant wired to a terminal, through the tunnels that carry it.</summary>
+        public static object WiredConstant(Terminal sink) => sink.ConnectedTerminal.IsInner ? WiredConstant(Outside(sink.ConnectedTerminal)) : ((Constant)sink.ConnectedTerminal.ParentNode).Value;
+
+        /// <summary>The outer terminal of the tunnel that an inner terminal belongs to.</summary>
+        public static Terminal Outside(Terminal inner) => ((Structure)inner.ParentNode).Tunnels.Single(t => t.InnerTerminals.Contains(inner)).GetOuterTerminal();
 
         /// <summary>The error cluster constant that stands in for an unwired error in.</summary>
         public static Constant NoErrorConstant(CompiledNode compiled) => AllNodes(compiled.Decomposition).OfType<Constant>().Single(c => c.Value is NationalInstruments.DataValues.ICluster);

@@ -79,8 +79,8 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             WiringHelpers.WireTogether (errCodeTerminal, errCodeTunnel.GetOuterTerminal (), SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether (errorInTerminal, errorInTunnel.GetOuterTerminal (), SourceModelIdSource.NoSourceModelId);
             errorOutTerminal = errorOutTunnel.GetOuterTerminal ();
-            // The code terminal fans out to the tunnel and to the comparison; the same outer
-            // terminal is also wired straight into the true frame further down.
+            // The code terminal fans out to the tunnel and to the comparison; the true frame reads
+            // the code through the tunnel.
             WiringHelpers.WireTogether (errCodeTerminal, isNotZero.InputTerminal, SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether (isNotZero.OutputTerminal, caseStruct.Selector.GetOuterTerminal (0), SourceModelIdSource.NoSourceModelId);
            
@@ -119,14 +119,14 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // Status is set only for negative codes. A positive nonzero code still writes source
             // and code, but status is false, so it acts as a warning rather than an error.
             var errLessThanZero = IsLessThan0Primitive.Create (truDiag);
-            WiringHelpers.WireTogether (errCodeTerminal, errLessThanZero.InputTerminal, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (errCodeTunnel.GetInnerTerminal (truDiag.Index), errLessThanZero.InputTerminal, SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether (errLessThanZero.OutputTerminal, errorSetterProperty.PropertyItems [2].Terminal, SourceModelIdSource.NoSourceModelId);
             // The property node takes the incoming error as its instance and replaces its fields,
             // so the true frame's output is the changed copy.
             WiringHelpers.WireTogether (errorInTunnel.GetInnerTerminal (truDiag.Index), errorSetterProperty.InstanceInTerminal, SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether (errorOutTunnel.GetInnerTerminal (truDiag.Index), errorSetterProperty.InstanceOutTerminal, SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether (errBufTerminalInfo.Output, errorSetterProperty.PropertyItems [0].Terminal, SourceModelIdSource.NoSourceModelId);
-            WiringHelpers.WireTogether (errCodeTerminal, errorSetterProperty.PropertyItems [1].Terminal, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (errCodeTunnel.GetInnerTerminal (truDiag.Index), errorSetterProperty.PropertyItems [1].Terminal, SourceModelIdSource.NoSourceModelId);
         }
 
         internal static Terminal BundleError (Diagram diagram, int code = 0, string source = "", int error = 0)

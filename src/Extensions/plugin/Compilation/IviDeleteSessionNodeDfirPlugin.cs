@@ -302,9 +302,11 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             var testInfo = methodCall.GetTerminalInfo (methodType.GetParameters ().ElementAt (0));
             var returnValInfo = methodCall.GetTerminalInfo (methodType.GetReturnType ());
 
-            // The session input is linked directly to the native call's name parameter, which sits
-            // inside the case frame.
-            terminalAssociator.AssociateTerminalByIdentifier (IviSessionTerminalIdentifier, testInfo.Input);
+            // The session input enters through a tunnel to the native call's name parameter, which
+            // sits inside the case frame.
+            var sessionInTunnel = errCaseStruct.CreateTunnel (Direction.Input, TunnelMode.None, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
+            terminalAssociator.AssociateTerminalByIdentifier (IviSessionTerminalIdentifier, sessionInTunnel.GetOuterTerminal ());
+            WiringHelpers.WireTogether (sessionInTunnel.GetInnerTerminal (errFalseDiagram.Index), testInfo.Input, SourceModelIdSource.NoSourceModelId);
             
             Terminal DecodedError;
             // The driver's integer return code is turned into an error cluster. A code of 0 leaves

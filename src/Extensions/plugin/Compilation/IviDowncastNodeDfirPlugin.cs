@@ -232,23 +232,26 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             var targetPrefixInputTerminalInfo = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(1));
             var parentRefInputTerminalInfo = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(2));
             var refTermInfos = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(3));
-            // The class reference input feeds both the name parameter and the class refobj
-            // parameter below; the two associations share one identifier on purpose.
-            terminalAssociator.AssociateTerminalByIdentifier(IviClassRefnumTerminalIdentifier, nameTerminalInfo.Input);
+            // The class reference input enters through one tunnel that feeds both the name
+            // parameter and the class refobj parameter below.
+            var iviClassRefnumInTunnel = structureDiagram.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviClassRefnumTerminal.DataType, IviClassRefnumTerminal.DataType);
+            terminalAssociator.AssociateTerminalByIdentifier(IviClassRefnumTerminalIdentifier, iviClassRefnumInTunnel.GetOuterTerminal());
+            WiringHelpers.WireTogether(iviClassRefnumInTunnel.GetInnerTerminal(falseDiagram.Index), nameTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
             // The target prefix is the class read from the propagated output type, so type
             // propagation must have settled that type before decomposition.
             var typeConstant = Constant.Create(falseDiagram, RefnumAttributes.GetRefnumUdrClass(IviSpecificRefnumTerminal.DataType) , NITypes.String);
             WiringHelpers.WireTogether(typeConstant.OutputTerminal, targetPrefixInputTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
-            terminalAssociator.AssociateTerminalByIdentifier(IviClassRefnumTerminalIdentifier, parentRefInputTerminalInfo.Input);
+            WiringHelpers.WireTogether(iviClassRefnumInTunnel.GetInnerTerminal(falseDiagram.Index), parentRefInputTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
             // This default constant is placed on the outer diagram, not in either case, so the
             // true case has a value of the output type to pass through.
             var defaultParentRefConstant = Constant.Create(diagram, IviSpecificRefnumTerminal.DataType.CreateDefaultValue(), IviSpecificRefnumTerminal.DataType);
             WiringHelpers.WireTogether(defaultParentRefConstant.OutputTerminal, iviSpecificTypeInTunnel.GetOuterTerminal(), SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether(iviSpecificTypeOutTunnel.GetInnerTerminal(falseDiagram.Index), refTermInfos.Output, SourceModelIdSource.NoSourceModelId);
-            // The specific refobj parameter is in-out: the Type input feeds its input side and its
-            // output side becomes the node's specific reference output.
-            terminalAssociator.AssociateTerminalByIdentifier(TypeTerminalIdentifier, refTermInfos.Input);
-            terminalAssociator.AssociateTerminalByIdentifier(IviSpecificRefnumTerminalIdentifier, refTermInfos.Output);
+            // The specific refobj parameter is in-out: the Type input feeds its input side through
+            // a tunnel and its output side leaves through the specific reference output tunnel.
+            var typeInTunnel = structureDiagram.CreateTunnel(Direction.Input, TunnelMode.LastValue, TypeTerminal.DataType, TypeTerminal.DataType);
+            terminalAssociator.AssociateTerminalByIdentifier(TypeTerminalIdentifier, typeInTunnel.GetOuterTerminal());
+            WiringHelpers.WireTogether(typeInTunnel.GetInnerTerminal(falseDiagram.Index), refTermInfos.Input, SourceModelIdSource.NoSourceModelId);
 
             //Script the error case structure
             CompilationUtility.ScriptErrorCaseStructure(falseDiagram, resultTerminalInfo.Output, errInTunnel.GetInnerTerminal(falseDiagram.Index), out Terminal errorOut);

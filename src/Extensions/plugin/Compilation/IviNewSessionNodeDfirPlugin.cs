@@ -404,7 +404,6 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "name"); // ResourceName
             nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "type name"); // RefnumTypeName
             nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "class name");// RefnumClassName
-            // Declared Int16, but the constant wired to it is created as Int32.
             nativeMethodTypeBuilder.AddParameter(NITypes.Int16, "is class"); // Is Class
             nativeMethodTypeBuilder.AddParameter(NITypes.UInt32, "driver session"); // Driver Session
             // Passed as a pointer to a handle, so the call can fill the refnum; its output drives
@@ -424,16 +423,20 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             var refNumIn = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(5));
             var methodReturnTerminal = methodCall.GetTerminalInfo(niType.GetReturnType());
 
-            // Associate Terminal Identifiers
-            terminalAssociator.AssociateTerminalByIdentifier(ResourceNameTerminalIdentifier, resourceName.Input);
+            // Associate Terminal Identifiers through a tunnel into the case that holds the call
+            Tunnel resourceNameTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.Default, ResourceNameTerminal.DataType, ResourceNameTerminal.DataType);
+            terminalAssociator.AssociateTerminalByIdentifier(ResourceNameTerminalIdentifier, resourceNameTunnel.GetOuterTerminal());
+            WiringHelpers.WireTogether(resourceNameTunnel.GetInnerTerminal(borderNodeDiagram.Index), resourceName.Input, SourceModelIdSource.KeepNone);
             // Constant with the Type Name
             WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, RefnumAttributes.GetRefnumUdrNamespace(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, typeName.Input, SourceModelIdSource.KeepNone); // Type Name
             // Constant with the Class Name
             WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, RefnumAttributes.GetRefnumUdrClass(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, className.Input, SourceModelIdSource.KeepNone); // Class Name
             // Constant True or False if the Class is an IVI Class or Standard UDR. 
-            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, UdrClassValidation.IsIviClass(IviSessionInTerminal.DataType) ? 1 : 0, NITypes.Int32).OutputTerminal, isClass.Input, SourceModelIdSource.KeepNone); // Is Class
-            // Associate Terminal Identifiers
-            terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, driverSession.Input); // Driver Session
+            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionInTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClass.Input, SourceModelIdSource.KeepNone); // Is Class
+            // Associate Terminal Identifiers through a tunnel into the case that holds the call
+            Tunnel driverSessionTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.Default, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
+            terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, driverSessionTunnel.GetOuterTerminal());
+            WiringHelpers.WireTogether(driverSessionTunnel.GetInnerTerminal(borderNodeDiagram.Index), driverSession.Input, SourceModelIdSource.KeepNone); // Driver Session
             // Wire Refnum In and Out
             WiringHelpers.WireTogether(innerHandleTunnel.GetInnerTerminal(borderNodeDiagram.Index), refNumIn.Input, SourceModelIdSource.KeepNone);
             // Session in and out share one refnum type here, so the by-reference parameter's

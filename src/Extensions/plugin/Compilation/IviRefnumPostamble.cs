@@ -61,10 +61,13 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             TerminalInfo IviClassTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(2));
             TerminalInfo errBufTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(3));
             TerminalInfo bufSizeTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(4));
-            WiringHelpers.WireTogether(methodOutputTerminals["UDR_Session"].MethodTerminal, udrSessionTerminal.Input, SourceModelIdSource.Implicit);
+            // The session reaches the driver call through a tunnel into the error frame.
+            Tunnel inSession = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType);
+            WiringHelpers.WireTogether(methodOutputTerminals["UDR_Session"].MethodTerminal, inSession.GetOuterTerminal(), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(inSession.GetInnerTerminal(diagram2.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
             // The flag is 1 for an IVI class and 0 for a specific driver, and this choice decides
             // how the name passed beside it is read.
-            WiringHelpers.WireTogether(Constant.Create(diagram2, UdrClassValidation.IsIviClass(udrClass) ? 1 : 0, NITypes.Int32).OutputTerminal, isDriverTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(diagram2, (short)(UdrClassValidation.IsIviClass(udrClass) ? 1 : 0), NITypes.Int16).OutputTerminal, isDriverTerminal.Input, SourceModelIdSource.Implicit);
             WiringHelpers.WireTogether(Constant.Create(diagram2, udrClass.GetName(), NITypes.String).OutputTerminal, IviClassTerminal.Input, SourceModelIdSource.Implicit);
 
 

@@ -47,7 +47,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                 var driverSession = methodCall.GetTerminalInfo(methodNIType.GetParameters().ElementAt(2));
 
                 WiringHelpers.WireTogether(methodInputTerminals["UDR_Session"], resourceName.Input);
-                WiringHelpers.WireTogether(Constant.Create(diagram, UdrClassValidation.IsIviClass(udrClass) ? 1 : 0 /*Is Class*/, NITypes.Int32).OutputTerminal,
+                WiringHelpers.WireTogether(Constant.Create(diagram, (short)(UdrClassValidation.IsIviClass(udrClass) ? 1 : 0) /*Is Class*/, NITypes.Int16).OutputTerminal,
                                            isClass.Input);
                 WiringHelpers.WireTogether(Constant.Create(diagram, 0u, NITypes.UInt32).OutputTerminal, driverSession.Input); // Driver Session
                 // From here on, "UDR_Session" refers to the resolved driver session, not the

@@ -277,20 +277,19 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 
             // The flag is 1 for an IVI class refnum and 0 otherwise, and it tells the native side
             // how to read the name.
-            WiringHelpers.WireTogether(Constant.Create(diagram2, UdrClassValidation.IsIviClass(IviSessionTerminal.DataType) ? 1 : 0, NITypes.Int32).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(diagram2, (short)(UdrClassValidation.IsIviClass(IviSessionTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.Implicit);
 
-            // The same zero starts the pointer argument and feeds the pass-through handle.
-            // Changing it changes both paths.
+            // The same zero, through the handle tunnel, starts the pointer argument and feeds the
+            // pass-through handle. Changing it changes both paths.
             Constant zeroConstant = Constant.Create(diagram, 0u, NITypes.UInt32);
-            WiringHelpers.WireTogether(zeroConstant.OutputTerminal, driverSessionTerminal.Input, SourceModelIdSource.Implicit);
-            // This association is made and then replaced at line 331's identifier by the tunnel.
-            // The outer handle output comes from whichever association the associator keeps.
-            terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, driverSessionTerminal.Output);
+            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(diagram2.Index), driverSessionTerminal.Input, SourceModelIdSource.Implicit);
             WiringHelpers.WireTogether(zeroConstant.OutputTerminal, handleInTunnel.GetOuterTerminal(), SourceModelIdSource.Implicit);
             WiringHelpers.WireTogether(handleOutTunnel.GetInnerTerminal(diagram2.Index), driverSessionTerminal.Output, SourceModelIdSource.Implicit);
 
-            // The refnum feeds the native "name" parameter directly.
-            terminalAssociator.AssociateTerminalByIdentifier(IviSessionTerminalIdentifier, udrSessionTerminal.Input);
+            // The refnum feeds the native "name" parameter through a tunnel.
+            Tunnel sessionInTunnel = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
+            terminalAssociator.AssociateTerminalByIdentifier(IviSessionTerminalIdentifier, sessionInTunnel.GetOuterTerminal());
+            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(diagram2.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
 
             Terminal errChanged;
             // The native Int32 return code is turned into an error merged with the incoming error,

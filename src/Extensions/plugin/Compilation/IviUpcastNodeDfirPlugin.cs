@@ -385,17 +385,17 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             TerminalInfo iviMethodCallClassParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(1));
             TerminalInfo iviMethodCallTypeParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(2));
 
-            // The specific refnum input feeds both parameter 0 and parameter 1 under the same
-            // identifier.
-            terminalAssociator.AssociateTerminalByIdentifier(IviSpecificRefnumTerminalIdentifier, iviMethodCallSpecificParam.Input);
-            terminalAssociator.AssociateTerminalByIdentifier(IviSpecificRefnumTerminalIdentifier, iviMethodCallClassParam.Input);
+            // The specific refnum input enters through one tunnel that feeds both parameter 0 and
+            // parameter 1.
+            Tunnel inputSpecificRefnumTunnel = booleanCase.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviSpecificRefnumTerminal.DataType, IviSpecificRefnumTerminal.DataType);
+            terminalAssociator.AssociateTerminalByIdentifier(IviSpecificRefnumTerminalIdentifier, inputSpecificRefnumTunnel.GetOuterTerminal());
+            inputSpecificRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallSpecificParam.Input);
+            inputSpecificRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallClassParam.Input);
 
             // The class refobj is passed by pointer, so its input comes from the type tunnel and
             // its output carries the upcast refnum.
             inputTypeTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallTypeParam.Input);
             outputClassRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallTypeParam.Output);
-            terminalAssociator.AssociateTerminalByIdentifier(TypeTerminalIdentifier, iviMethodCallTypeParam.Input);
-            terminalAssociator.AssociateTerminalByIdentifier(IviClassRefnumTerminalIdentifier, iviMethodCallTypeParam.Output);
             
             
             
