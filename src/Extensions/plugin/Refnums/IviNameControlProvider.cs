@@ -220,8 +220,9 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
 
             public override int GetHashCode()
             {
-                // Uses the same fields as StrictCompare, so equal tags get equal hashes.
-                return Name.GetHashCode() ^ OriginName.GetHashCode() ^ Class.GetHashCode() ^ Prefix.GetHashCode() ^ ResourceType.GetHashCode();
+                // Uses the same fields as StrictCompare, ignoring case as it does, so equal tags get
+                // equal hashes.
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(Name) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(OriginName) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Class) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Prefix) ^ ResourceType.GetHashCode();
             }
 
             public SessionTag(string name, string originName, string typeClass, string prefix, SessionResourceType sessionType, SessionResourceStatus sessionStatus)
@@ -259,7 +260,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                     return 0;
                 }
 
-                return sessionTag.Name.GetHashCode() ^ sessionTag.OriginName.GetHashCode() ^ sessionTag.Class.GetHashCode() ^ sessionTag.Prefix.GetHashCode() ^ sessionTag.ResourceType.GetHashCode();
+                return sessionTag.GetHashCode();
             }
         }
 
@@ -288,10 +289,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                     return 0;
                 }
 
-                // Only name and origin go into the hash, matching LooseCompare. Adding class,
-                // prefix or type here would split loosely equal tags into different buckets, and
-                // Except or Intersect would then miss them.
-                return sessionTag.Name.GetHashCode() ^ sessionTag.OriginName.GetHashCode();
+                // Only name and origin go into the hash, ignoring case, matching LooseCompare.
+                // Adding class, prefix or type here would split loosely equal tags into different
+                // buckets, and Except or Intersect would then miss them.
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(sessionTag.Name) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(sessionTag.OriginName);
             }
         }
 
@@ -496,7 +497,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
 
         private void GetIVIFilterList(out List<SessionTag> iviFilterList, InstanceDataDictionary instanceData)
         {
-            lock (_sessionFilterListLock)
+            lock (_sessionMasterListLock)
             {
                 List<SessionTag> fullList = new List<SessionTag>();
                 List<SessionTag> unfilteredList = new List<SessionTag>();
@@ -518,7 +519,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
 
         private void GetModInstrFilterList(out List<SessionTag> miFilterList, InstanceDataDictionary instanceData)
         {
-            lock (_sessionFilterListLock)
+            lock (_sessionMasterListLock)
             {
                 List<SessionTag> fullList = new List<SessionTag>();
                 List<SessionTag> unfilteredList = new List<SessionTag>();
@@ -541,7 +542,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
 
         private void GetVISAFilterList(out List<SessionTag> visaFilterList)
         {
-            lock (_sessionFilterListLock)
+            lock (_sessionMasterListLock)
             {
                 visaFilterList = _sessionList.Where(s => ((s.ResourceStatus != SessionTag.SessionResourceStatus.DELETED) && (s.ResourceType == SessionTag.SessionResourceType.VISA))).ToList();
             }
@@ -764,10 +765,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                 GetModInstrMasterList();
                 GetModInstrFilterList(out miSessionFilterList, instanceData);
 
-                // Instrument classes that start with "ivi" or "ni" hide bus resources.
-                // "IviDefault" shows them anyway. The && binds tighter than ||, so that last check
-                // overrides the other two. This throws if UdrClass is null.
-                showVISA = !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals("IviDefault", StringComparison.OrdinalIgnoreCase);
+                // Instrument classes that start with "ivi" or "ni" hide bus resources. No class
+                // and "IviDefault" show them anyway. The && binds tighter than ||, so the
+                // "IviDefault" check overrides the two before it.
+                showVISA = string.IsNullOrEmpty(instanceData.UdrClass) || !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals("IviDefault", StringComparison.OrdinalIgnoreCase);
                 if (showVISA)
                 {
                     try
@@ -814,7 +815,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                     //Suppress exceptions, do nothing.
                 }
 
-                showVISA = !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals("IviDefault", StringComparison.OrdinalIgnoreCase);
+                showVISA = string.IsNullOrEmpty(instanceData.UdrClass) || !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals("IviDefault", StringComparison.OrdinalIgnoreCase);
                 if (showVISA)
                 {
                     try
@@ -903,8 +904,8 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         }
 
         /// <summary>
-        /// Releases only the IVI configuration handle. The modular-instrument session and the
-        /// hardware manager event handlers stay as they are.
+        /// Releases the IVI configuration handle and the modular-instrument session, and removes
+        /// the hardware manager event handlers.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -916,6 +917,18 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             {
                 _iviIniHandle.Dispose();
                 _iviIniHandle = null;
+            }
+            if (disposing && _hardwareManager != null)
+            {
+                _hardwareManager.RefreshAllComplete -= HardwareManager_RefreshAllComplete;
+                _hardwareManager.ItemAdded -= HardwareManager_ItemAddedOrRemoved;
+                _hardwareManager.ItemRemoved -= HardwareManager_ItemAddedOrRemoved;
+                _hardwareManager.ItemChanged -= HardwareManager_ItemChanged;
+            }
+            if (_modInstrHandle != 0)
+            {
+                NativeMethods.niModInst_CloseInstalledDevicesSession(_modInstrHandle);
+                _modInstrHandle = 0;
             }
             _iviIniDisposed = true;
         }
