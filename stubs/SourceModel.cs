@@ -74,6 +74,10 @@ namespace NationalInstruments.SourceModel
 
         protected void OnComponentInserted(Element component)
         {
+            if (component.Parent == this)
+            {
+                throw new InvalidOperationException(component.XmlElementName + " is already a component of this element.");
+            }
             component.Parent = this;
         }
 

@@ -124,21 +124,6 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         }
 
         /// <summary>
-        /// See type's description.
-        /// </summary>
-        protected override void Initialize(IElementCreateInfo info)
-        {
-            base.Initialize(info);
-
-            // Each terminal is announced as an inserted component so the node owns it; without
-            // this the terminals would not be attached.
-            foreach (var t in Components)
-            {
-                OnComponentInserted(t);
-            }
-        }
-
-        /// <summary>
         /// Build the DFIR node for the associated instance. This represents its contribution to the DFIR graph that the LabVIEW compiler builds.
         /// </summary>
         public NationalInstruments.Dfir.Node BuildDfirNode(PluginNodeTerminalInfo terminalInfo, IPluginNodeDfirBuilderHelper helper)
