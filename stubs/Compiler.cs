@@ -219,11 +219,7 @@ namespace NationalInstruments.Dfir.Plugin
     /// <summary>When a plug-in node is replaced by its decomposition.</summary>
     public enum DecomposeStrategy
     {
-        BeforeDataflowAnalysis,
-        DuringCompilation,
-        Late,
-        ForVI,
-        DuringCompile
+        AfterSemanticAnalysis
     }
 
     /// <summary>User data of a plug-in node.</summary>

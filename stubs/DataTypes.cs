@@ -20,9 +20,7 @@ namespace NationalInstruments.DataTypes
     public enum NIFieldAccessPolicies
     {
         Read,
-        Write,
-        ReadOnly = Read,
-        WriteOnly = Write
+        Write
     }
 
     /// <summary>

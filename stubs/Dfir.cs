@@ -14,9 +14,7 @@ namespace NationalInstruments.Dfir
     public enum Direction
     {
         Input,
-        Output,
-        Incoming = Input,
-        Outgoing = Output
+        Output
     }
 
     /// <summary>A node of the dataflow graph.</summary>

@@ -217,9 +217,9 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         /// <returns>The decompose strategy for this plugin node.</returns>
         public override DecomposeStrategy DecomposeWhen (ISemanticAnalysisTargetInfo targetInfo)
         {
-            // The node must be replaced by primitives before dataflow analysis, because code
+            // The node is replaced by primitives after semantic analysis, because code
             // generation only sees the decomposed diagram.
-            return DecomposeStrategy.BeforeDataflowAnalysis;
+            return DecomposeStrategy.AfterSemanticAnalysis;
         }
 
         /// <summary>

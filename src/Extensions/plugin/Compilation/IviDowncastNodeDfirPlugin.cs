@@ -112,7 +112,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         public override DecomposeStrategy DecomposeWhen(ISemanticAnalysisTargetInfo targetInfo)
         {
             // This node is always replaced by its expansion during compilation.
-            return DecomposeStrategy.DuringCompilation;
+            return DecomposeStrategy.AfterSemanticAnalysis;
         }
 
         public override System.Threading.Tasks.Task DoTypePropagationAsync(ITypePropagationAccessor typePropagationAccessor, CompileCancellationToken cancellationToken)

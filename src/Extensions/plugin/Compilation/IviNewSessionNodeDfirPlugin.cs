@@ -274,12 +274,12 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         #region IPluginNode
 
         /// <summary>
-        /// Late decomposition means DecomposeAsync runs after type propagation has fixed the
-        /// session types that the tunnels and constants below read.
+        /// Decomposing after semantic analysis means DecomposeAsync runs after type propagation has
+        /// fixed the session types that the tunnels and constants below read.
         /// </summary>
         public override DecomposeStrategy DecomposeWhen(ISemanticAnalysisTargetInfo targetInfo)
         {
-            return DecomposeStrategy.Late;
+            return DecomposeStrategy.AfterSemanticAnalysis;
         }
         #endregion IPluginNode
 

@@ -33,8 +33,8 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // driver for its error text, and the False frame is diagram1, used when there was no error.
             CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out diagram2, out diagram1);
 
-            Tunnel inErr = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
-            Tunnel outStr = structure.CreateTunnel(Direction.Outgoing, TunnelMode.Unwired, NITypes.String, NITypes.String);
+            Tunnel inErr = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
+            Tunnel outStr = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, NITypes.String, NITypes.String);
 
             WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.Replacing);
             // With no driver error the outgoing string is empty, and the select further down then
@@ -62,7 +62,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             TerminalInfo errBufTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(3));
             TerminalInfo bufSizeTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(4));
             // The session reaches the driver call through a tunnel into the error frame.
-            Tunnel inSession = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType);
+            Tunnel inSession = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType);
             WiringHelpers.WireTogether(methodOutputTerminals["UDR_Session"].MethodTerminal, inSession.GetOuterTerminal(), SourceModelIdSource.Implicit);
             WiringHelpers.WireTogether(inSession.GetInnerTerminal(diagram2.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
             // The flag is 1 for an IVI class and 0 for a specific driver, and this choice decides
@@ -84,12 +84,12 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // The instance type stays fixed as the error cluster and is not pulled from the wire,
             // so the "source" item always resolves.
             errTypeResolveProp.PullInstanceTypeFromConnectedTerminal = false;
-            errTypeResolveProp.AddPropertyItem(NIFieldAccessPolicies.WriteOnly, NITypes.String, "source");
+            errTypeResolveProp.AddPropertyItem(NIFieldAccessPolicies.Write, NITypes.String, "source");
             WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, errTypeResolveProp.InstanceInTerminal);
 
             PropertyNode errorCheckingProp = PropertyNode.Create(diagram, NITypes.Error, false);
             errorCheckingProp.PullInstanceTypeFromConnectedTerminal = false;
-            errorCheckingProp.AddPropertyItem(NIFieldAccessPolicies.ReadOnly, NITypes.String, "source");
+            errorCheckingProp.AddPropertyItem(NIFieldAccessPolicies.Read, NITypes.String, "source");
             WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, errorCheckingProp.InstanceInTerminal);
 
             //The concatenate node to append <ERR> when needed

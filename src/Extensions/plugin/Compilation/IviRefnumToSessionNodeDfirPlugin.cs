@@ -148,25 +148,25 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             CommonPluginNodeTerminalInfo refNumIn = new CommonPluginNodeTerminalInfo()
             {
                 Name = IviSessionTerminalIdentifier,
-                Direction = Direction.Incoming,
+                Direction = Direction.Input,
                 DataType = NITypes.Void
             };
             CommonPluginNodeTerminalInfo errorIn = new CommonPluginNodeTerminalInfo()
             {
                 Name = ErrorInTerminalIdentifier,
-                Direction = Direction.Incoming,
+                Direction = Direction.Input,
                 DataType = NITypes.Error
             };
             CommonPluginNodeTerminalInfo handleOut = new CommonPluginNodeTerminalInfo()
             {
                 Name = IviSessionHandleTerminalIdentifier,
-                Direction = Direction.Outgoing,
+                Direction = Direction.Output,
                 DataType = NITypes.UInt32
             };
             CommonPluginNodeTerminalInfo errorOut = new CommonPluginNodeTerminalInfo()
             {
                 Name = ErrorOutTerminalIdentifier,
-                Direction = Direction.Outgoing,
+                Direction = Direction.Output,
                 DataType = NITypes.Error
             };
 
@@ -184,8 +184,8 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         /// <inheritdoc />
         public override DecomposeStrategy DecomposeWhen(ISemanticAnalysisTargetInfo targetInfo)
         {
-            // The node is broken down at the VI level.
-            return DecomposeStrategy.ForVI;
+            // The node is broken down once semantic analysis is done.
+            return DecomposeStrategy.AfterSemanticAnalysis;
         }
 
         /// <inheritdoc />
@@ -227,10 +227,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // through. diagram2 calls the driver.
             CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out diagram1, out diagram2);
 
-            Tunnel errOutTunnel = structure.CreateTunnel(Direction.Outgoing, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
-            Tunnel errInTunnel = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
-            Tunnel handleOutTunnel = structure.CreateTunnel(Direction.Outgoing, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
-            Tunnel handleInTunnel = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
+            Tunnel errOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
+            Tunnel errInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
+            Tunnel handleOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
+            Tunnel handleInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
 
             Terminal wireMeUp;
             if (ErrorInTerminal.IsConnected)
@@ -287,7 +287,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             WiringHelpers.WireTogether(handleOutTunnel.GetInnerTerminal(diagram2.Index), driverSessionTerminal.Output, SourceModelIdSource.Implicit);
 
             // The refnum feeds the native "name" parameter through a tunnel.
-            Tunnel sessionInTunnel = structure.CreateTunnel(Direction.Incoming, TunnelMode.Unwired, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
+            Tunnel sessionInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionTerminalIdentifier, sessionInTunnel.GetOuterTerminal());
             WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(diagram2.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
 

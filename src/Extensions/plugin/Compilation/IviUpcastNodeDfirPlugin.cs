@@ -228,7 +228,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         {
             // The node has no runtime form of its own; it is always replaced by the diagram built
             // in DecomposeAsync.
-            return DecomposeStrategy.DuringCompile;
+            return DecomposeStrategy.AfterSemanticAnalysis;
         }
 
         /// <inheritdoc/>
