@@ -43,18 +43,18 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         {
             // CreateDiagram adds the second frame; the code reads Diagrams[0] and Diagrams[1], so
             // it assumes exactly two frames exist after this call.
-            var caseSturct = CaseStructure.Create (diagram);
-            caseSturct.CreateDiagram ();
-            trueDiagram = caseSturct.Diagrams [0];
-            falseDiagram = caseSturct.Diagrams [1];
+            var caseStructure = CaseStructure.Create (diagram);
+            caseStructure.CreateDiagram ();
+            trueDiagram = caseStructure.Diagrams [0];
+            falseDiagram = caseStructure.Diagrams [1];
             // The selector has to be Boolean before the ranges are added, because each range is a
             // single Boolean value.
-            caseSturct.Selector.SetDataType (NITypes.Boolean);
+            caseStructure.Selector.SetDataType (NITypes.Boolean);
             // Frames are chosen by range, not by position: true selects frame 0 and false selects
             // frame 1.
-            caseSturct.Selector.CreateRange (trueDiagram.Index, DataRange.CreateSingleValueRange (true));
-            caseSturct.Selector.CreateRange (falseDiagram.Index, DataRange.CreateSingleValueRange (false));
-            return caseSturct;
+            caseStructure.Selector.CreateRange (trueDiagram.Index, DataRange.CreateSingleValueRange (true));
+            caseStructure.Selector.CreateRange (falseDiagram.Index, DataRange.CreateSingleValueRange (false));
+            return caseStructure;
         }
 
         /// <summary>
@@ -65,8 +65,8 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         internal static void ScriptErrorCaseStructure (Diagram diagram, Terminal errCodeTerminal,
             Terminal errorInTerminal, out Terminal errorOutTerminal)
         {
-            Diagram truDiag, falseDiag;
-            var caseStruct = CreateBooleanCaseStructure (diagram, out truDiag, out falseDiag);
+            Diagram trueDiag, falseDiag;
+            var caseStruct = CreateBooleanCaseStructure (diagram, out trueDiag, out falseDiag);
             // The selector is driven by "code != 0", so a code of 0 goes to the false frame and
             // the incoming error is passed through unchanged.
             var isNotZero = IsNotEqualTo0Primitive.Create (diagram);
@@ -91,7 +91,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             errMsgInfo.AddParameter (NativeMethodParameterType.CString, "errBuf");
             errMsgInfo.AddParameter (NITypes.UInt32, "bufLen");
             NIType errMsgMethodType = errMsgInfo.CreateType ();
-            MethodCall errMsgMethodCall = MethodCall.CreateNativeCallWithErrorTerminals (truDiag, errMsgMethodType);
+            MethodCall errMsgMethodCall = MethodCall.CreateNativeCallWithErrorTerminals (trueDiag, errMsgMethodType);
             errMsgMethodCall.UpdateTerminals ();
 
             // ElementAt indexes follow the AddParameter order above: 0 is errCode, 1 is errBuf, 2
@@ -99,17 +99,17 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             var errCodeTerminalInfo = errMsgMethodCall.GetTerminalInfo (errMsgMethodType.GetParameters().ElementAt(0));
             var errBufTerminalInfo = errMsgMethodCall.GetTerminalInfo (errMsgMethodType.GetParameters().ElementAt(1));
             var bufLenTerminalInfo = errMsgMethodCall.GetTerminalInfo (errMsgMethodType.GetParameters().ElementAt(2));
-            WiringHelpers.WireTogether (errCodeTerminalInfo.Input, errCodeTunnel.GetInnerTerminal (truDiag.Index), SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (errCodeTerminalInfo.Input, errCodeTunnel.GetInnerTerminal (trueDiag.Index), SourceModelIdSource.NoSourceModelId);
            
             // The driver writes the message into this buffer. It holds 512 characters and bufLen
             // is derived from it, so the two always agree; for example, a 512-space string gives a
             // bufLen of 512.
             string errBufString = new string(' ', 512);
-            WiringHelpers.WireTogether (Constant.Create (truDiag, errBufString, NITypes.String).OutputTerminal, errBufTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
-            WiringHelpers.WireTogether (Constant.Create (truDiag, (uint) errBufString.Length, NITypes.UInt32).OutputTerminal, bufLenTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (Constant.Create (trueDiag, errBufString, NITypes.String).OutputTerminal, errBufTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (Constant.Create (trueDiag, (uint) errBufString.Length, NITypes.UInt32).OutputTerminal, bufLenTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
 
             //Set Error Cluster
-            var errorSetterProperty = PropertyNode.Create (truDiag, NITypes.Error, false);
+            var errorSetterProperty = PropertyNode.Create (trueDiag, NITypes.Error, false);
             errorSetterProperty.PullInstanceTypeFromConnectedTerminal = false;
             // PropertyItems[0], [1] and [2] below refer to source, code and status in this order,
             // so reordering these calls changes the wiring.
@@ -118,15 +118,15 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             errorSetterProperty.AddPropertyItem (NIFieldAccessPolicies.Write, NITypes.Boolean, "status");
             // Status is set only for negative codes. A positive nonzero code still writes source
             // and code, but status is false, so it acts as a warning rather than an error.
-            var errLessThanZero = IsLessThan0Primitive.Create (truDiag);
-            WiringHelpers.WireTogether (errCodeTunnel.GetInnerTerminal (truDiag.Index), errLessThanZero.InputTerminal, SourceModelIdSource.NoSourceModelId);
+            var errLessThanZero = IsLessThan0Primitive.Create (trueDiag);
+            WiringHelpers.WireTogether (errCodeTunnel.GetInnerTerminal (trueDiag.Index), errLessThanZero.InputTerminal, SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether (errLessThanZero.OutputTerminal, errorSetterProperty.PropertyItems [2].Terminal, SourceModelIdSource.NoSourceModelId);
             // The property node takes the incoming error as its instance and replaces its fields,
             // so the true frame's output is the changed copy.
-            WiringHelpers.WireTogether (errorInTunnel.GetInnerTerminal (truDiag.Index), errorSetterProperty.InstanceInTerminal, SourceModelIdSource.NoSourceModelId);
-            WiringHelpers.WireTogether (errorOutTunnel.GetInnerTerminal (truDiag.Index), errorSetterProperty.InstanceOutTerminal, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (errorInTunnel.GetInnerTerminal (trueDiag.Index), errorSetterProperty.InstanceInTerminal, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (errorOutTunnel.GetInnerTerminal (trueDiag.Index), errorSetterProperty.InstanceOutTerminal, SourceModelIdSource.NoSourceModelId);
             WiringHelpers.WireTogether (errBufTerminalInfo.Output, errorSetterProperty.PropertyItems [0].Terminal, SourceModelIdSource.NoSourceModelId);
-            WiringHelpers.WireTogether (errCodeTunnel.GetInnerTerminal (truDiag.Index), errorSetterProperty.PropertyItems [1].Terminal, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (errCodeTunnel.GetInnerTerminal (trueDiag.Index), errorSetterProperty.PropertyItems [1].Terminal, SourceModelIdSource.NoSourceModelId);
         }
 
         internal static Terminal BundleError (Diagram diagram, int code = 0, string source = "", int error = 0)

@@ -299,14 +299,14 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             NIType methodType = IviLvDelSessionByNameInfo.CreateType ();
             MethodCall methodCall = MethodCall.CreateNativeCallWithErrorTerminals (errFalseDiagram, methodType);
             methodCall.UpdateTerminals ();
-            var testInfo = methodCall.GetTerminalInfo (methodType.GetParameters ().ElementAt (0));
+            var nameInfo = methodCall.GetTerminalInfo (methodType.GetParameters ().ElementAt (0));
             var returnValInfo = methodCall.GetTerminalInfo (methodType.GetReturnType ());
 
             // The session input enters through a tunnel to the native call's name parameter, which
             // sits inside the case frame.
             var sessionInTunnel = errCaseStruct.CreateTunnel (Direction.Input, TunnelMode.None, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier (IviSessionTerminalIdentifier, sessionInTunnel.GetOuterTerminal ());
-            WiringHelpers.WireTogether (sessionInTunnel.GetInnerTerminal (errFalseDiagram.Index), testInfo.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether (sessionInTunnel.GetInnerTerminal (errFalseDiagram.Index), nameInfo.Input, SourceModelIdSource.NoSourceModelId);
             
             Terminal DecodedError;
             // The driver's integer return code is turned into an error cluster. A code of 0 leaves

@@ -180,11 +180,11 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 
         public override System.Threading.Tasks.Task DecomposeAsync(Diagram diagram, DecompositionTerminalAssociator terminalAssociator, ISemanticAnalysisTargetInfo targetInfo, CompileCancellationToken cancellationToken)
         {
-            var structureDiagram = CompilationUtility.CreateBooleanCaseStructure(diagram, out Diagram trueDiagram, out Diagram falseDiagram);
-            var errOutTunnel = structureDiagram.CreateTunnel(Direction.Output, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
-            var errInTunnel = structureDiagram.CreateTunnel(Direction.Input, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
-            var iviSpecificTypeOutTunnel = structureDiagram.CreateTunnel(Direction.Output, TunnelMode.LastValue, IviSpecificRefnumTerminal.DataType, IviSpecificRefnumTerminal.DataType);
-            var iviSpecificTypeInTunnel = structureDiagram.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviSpecificRefnumTerminal.DataType, IviSpecificRefnumTerminal.DataType);
+            var caseStructure = CompilationUtility.CreateBooleanCaseStructure(diagram, out Diagram trueDiagram, out Diagram falseDiagram);
+            var errOutTunnel = caseStructure.CreateTunnel(Direction.Output, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            var errInTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            var iviSpecificTypeOutTunnel = caseStructure.CreateTunnel(Direction.Output, TunnelMode.LastValue, IviSpecificRefnumTerminal.DataType, IviSpecificRefnumTerminal.DataType);
+            var iviSpecificTypeInTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviSpecificRefnumTerminal.DataType, IviSpecificRefnumTerminal.DataType);
 
             //Setup the diagram constants
             Terminal errorTerminal;
@@ -202,7 +202,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                 errorTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, errInTunnel.GetOuterTerminal(), defaultErrorTerminal);
             }
             //Wire the status to the case structure
-            WiringHelpers.WireTogether(errorTerminal, structureDiagram.Selector.GetOuterTerminal(0), SourceModelIdSource.TakeFromSink);
+            WiringHelpers.WireTogether(errorTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.TakeFromSink);
             // Wire the Output Error Cluster
             terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, errOutTunnel.GetOuterTerminal());
             // Wire the error out tunnel to the error in tunnel on the true case
@@ -230,28 +230,28 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // specific refobj.
             var nameTerminalInfo = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(0));
             var targetPrefixInputTerminalInfo = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(1));
-            var parentRefInputTerminalInfo = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(2));
-            var refTermInfos = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(3));
+            var classRefInputTerminalInfo = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(2));
+            var specificRefTerminalInfo = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(3));
             // The class reference input enters through one tunnel that feeds both the name
             // parameter and the class refobj parameter below.
-            var iviClassRefnumInTunnel = structureDiagram.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviClassRefnumTerminal.DataType, IviClassRefnumTerminal.DataType);
+            var iviClassRefnumInTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviClassRefnumTerminal.DataType, IviClassRefnumTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(IviClassRefnumTerminalIdentifier, iviClassRefnumInTunnel.GetOuterTerminal());
             WiringHelpers.WireTogether(iviClassRefnumInTunnel.GetInnerTerminal(falseDiagram.Index), nameTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
             // The target prefix is the class read from the propagated output type, so type
             // propagation must have settled that type before decomposition.
-            var typeConstant = Constant.Create(falseDiagram, RefnumAttributes.GetRefnumUdrClass(IviSpecificRefnumTerminal.DataType) , NITypes.String);
-            WiringHelpers.WireTogether(typeConstant.OutputTerminal, targetPrefixInputTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
-            WiringHelpers.WireTogether(iviClassRefnumInTunnel.GetInnerTerminal(falseDiagram.Index), parentRefInputTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
+            var targetPrefixConstant = Constant.Create(falseDiagram, RefnumAttributes.GetRefnumUdrClass(IviSpecificRefnumTerminal.DataType) , NITypes.String);
+            WiringHelpers.WireTogether(targetPrefixConstant.OutputTerminal, targetPrefixInputTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(iviClassRefnumInTunnel.GetInnerTerminal(falseDiagram.Index), classRefInputTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
             // This default constant is placed on the outer diagram, not in either case, so the
             // true case has a value of the output type to pass through.
-            var defaultParentRefConstant = Constant.Create(diagram, IviSpecificRefnumTerminal.DataType.CreateDefaultValue(), IviSpecificRefnumTerminal.DataType);
-            WiringHelpers.WireTogether(defaultParentRefConstant.OutputTerminal, iviSpecificTypeInTunnel.GetOuterTerminal(), SourceModelIdSource.NoSourceModelId);
-            WiringHelpers.WireTogether(iviSpecificTypeOutTunnel.GetInnerTerminal(falseDiagram.Index), refTermInfos.Output, SourceModelIdSource.NoSourceModelId);
+            var defaultSpecificRefConstant = Constant.Create(diagram, IviSpecificRefnumTerminal.DataType.CreateDefaultValue(), IviSpecificRefnumTerminal.DataType);
+            WiringHelpers.WireTogether(defaultSpecificRefConstant.OutputTerminal, iviSpecificTypeInTunnel.GetOuterTerminal(), SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(iviSpecificTypeOutTunnel.GetInnerTerminal(falseDiagram.Index), specificRefTerminalInfo.Output, SourceModelIdSource.NoSourceModelId);
             // The specific refobj parameter is in-out: the Type input feeds its input side through
             // a tunnel and its output side leaves through the specific reference output tunnel.
-            var typeInTunnel = structureDiagram.CreateTunnel(Direction.Input, TunnelMode.LastValue, TypeTerminal.DataType, TypeTerminal.DataType);
+            var typeInTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.LastValue, TypeTerminal.DataType, TypeTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(TypeTerminalIdentifier, typeInTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(typeInTunnel.GetInnerTerminal(falseDiagram.Index), refTermInfos.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(typeInTunnel.GetInnerTerminal(falseDiagram.Index), specificRefTerminalInfo.Input, SourceModelIdSource.NoSourceModelId);
 
             //Script the error case structure
             CompilationUtility.ScriptErrorCaseStructure(falseDiagram, resultTerminalInfo.Output, errInTunnel.GetInnerTerminal(falseDiagram.Index), out Terminal errorOut);

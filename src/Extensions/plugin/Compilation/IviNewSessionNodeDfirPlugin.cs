@@ -332,68 +332,68 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 
         
         /// <summary>
-        /// Builds a boolean case structure selected by the incoming error status. The false case
+        /// Builds a boolean case structure selected by the incoming error status. The error case
         /// passes the error and the session straight through, and the other case calls
         /// IviLv_NewSession. The tunnel terminals stand in for this node's terminals through the
         /// associator.
         /// </summary>
         public override Task DecomposeAsync(Diagram diagram, DecompositionTerminalAssociator terminalAssociator, ISemanticAnalysisTargetInfo targetInfo, CompileCancellationToken cancellationToken)
         {
-            Diagram sessionFalseCaseDiagram;
-            Diagram borderNodeDiagram;
+            Diagram errorCaseDiagram;
+            Diagram callCaseDiagram;
             // Create a new CaseStructure containing the Call Lib Node
-            CaseStructure caseStructure = CompilationUtility.CreateBooleanCaseStructure(diagram, out sessionFalseCaseDiagram, out borderNodeDiagram);
+            CaseStructure caseStructure = CompilationUtility.CreateBooleanCaseStructure(diagram, out errorCaseDiagram, out callCaseDiagram);
 
             #region Create Tunnels
 
             // Create the error status output tunnel.
-            Tunnel outerStatusTunnel = caseStructure.CreateTunnel(Direction.Output,
+            Tunnel statusOutTunnel = caseStructure.CreateTunnel(Direction.Output,
                 TunnelMode.Default,
                 NITypes.Error,
                 NITypes.Error);
 
             // Create the error status input tunnel.
-            Tunnel innerStatusTunnel = caseStructure.CreateTunnel(Direction.Input,
+            Tunnel statusInTunnel = caseStructure.CreateTunnel(Direction.Input,
                 TunnelMode.Default,
                 NITypes.Error,
                 NITypes.Error);
 
             // Create the session output tunnel.
-            Tunnel outerHandleTunnel = caseStructure.CreateTunnel(Direction.Output,
+            Tunnel sessionOutTunnel = caseStructure.CreateTunnel(Direction.Output,
                 TunnelMode.Default,
                 IviSessionOutTerminal.DataType,
                 IviSessionOutTerminal.DataType);
 
             // Create the session input tunnel.
-            Tunnel innerHandleTunnel = caseStructure.CreateTunnel(Direction.Input,
+            Tunnel sessionInTunnel = caseStructure.CreateTunnel(Direction.Input,
                 TunnelMode.Default,
                 IviSessionInTerminal.DataType,
                 IviSessionInTerminal.DataType);
 
             // Holds the status that drives the case selector.
-            Terminal errorBundledTerminal;
+            Terminal errorStatusTerminal;
             // Without a wired error in, a bundled no-error constant (status 0, code 0, empty
             // source) supplies the status, so the session call still runs.
             if (ErrorInTerminal.IsConnected)
             {
-                errorBundledTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, innerStatusTunnel.GetOuterTerminal(), null);
+                errorStatusTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, statusInTunnel.GetOuterTerminal(), null);
             }
             else
             {
                 Terminal constantTerminal = CompilationUtility.BundleError(diagram, 0, string.Empty, 0);
-                errorBundledTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, innerStatusTunnel.GetOuterTerminal(), constantTerminal);
+                errorStatusTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, statusInTunnel.GetOuterTerminal(), constantTerminal);
             }
             // The error status selects the case, so IviLv_NewSession is reached only through the
             // case that holds the call.
-            WiringHelpers.WireTogether(errorBundledTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.KeepSource);
-            terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, outerStatusTunnel.GetOuterTerminal());
-            // Create wire between the tunnels in the false case
-            WiringHelpers.WireTogether(innerStatusTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), outerStatusTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(errorStatusTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.KeepSource);
+            terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, statusOutTunnel.GetOuterTerminal());
+            // Create wire between the tunnels in the error case
+            WiringHelpers.WireTogether(statusInTunnel.GetInnerTerminal(errorCaseDiagram.Index), statusOutTunnel.GetInnerTerminal(errorCaseDiagram.Index), SourceModelIdSource.KeepNone);
             // The node's session terminals map onto the outer side of the tunnels, so the caller's
             // wires land on the case structure after decomposition.
-            terminalAssociator.AssociateTerminalByIdentifier(IviSessionInTerminalIdentifier, innerHandleTunnel.GetOuterTerminal());
-            terminalAssociator.AssociateTerminalByIdentifier(IviSessionOutTerminalIdentifier, outerHandleTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(innerHandleTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), outerHandleTunnel.GetInnerTerminal(sessionFalseCaseDiagram.Index), SourceModelIdSource.KeepNone);
+            terminalAssociator.AssociateTerminalByIdentifier(IviSessionInTerminalIdentifier, sessionInTunnel.GetOuterTerminal());
+            terminalAssociator.AssociateTerminalByIdentifier(IviSessionOutTerminalIdentifier, sessionOutTunnel.GetOuterTerminal());
+            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(errorCaseDiagram.Index), sessionOutTunnel.GetInnerTerminal(errorCaseDiagram.Index), SourceModelIdSource.KeepNone);
 
             #endregion Create Tunnels
 
@@ -409,47 +409,47 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // Passed as a pointer to a handle, so the call can fill the refnum; its output drives
             // the session output tunnel.
             nativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "refobj in"); // Refobj in
-            var niType = nativeMethodTypeBuilder.CreateType();
+            var methodType = nativeMethodTypeBuilder.CreateType();
             // Create MethodCall node
-            MethodCall methodCall = MethodCall.CreateNativeCallWithErrorTerminals(borderNodeDiagram, niType);
+            MethodCall methodCall = MethodCall.CreateNativeCallWithErrorTerminals(callCaseDiagram, methodType);
             // Terminals must exist before GetTerminalInfo can look them up by parameter.
             methodCall.UpdateTerminals();
             // Indices 0 to 5 follow the AddParameter order above.
-            var resourceName = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(0));
-            var typeName = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(1));
-            var className = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(2));
-            var isClass = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(3));
-            var driverSession = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(4));
-            var refNumIn = methodCall.GetTerminalInfo(niType.GetParameters().ElementAt(5));
-            var methodReturnTerminal = methodCall.GetTerminalInfo(niType.GetReturnType());
+            var resourceName = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(0));
+            var typeName = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(1));
+            var className = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(2));
+            var isClass = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(3));
+            var driverSession = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(4));
+            var refNumIn = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(5));
+            var methodReturnTerminal = methodCall.GetTerminalInfo(methodType.GetReturnType());
 
             // Associate Terminal Identifiers through a tunnel into the case that holds the call
             Tunnel resourceNameTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.Default, ResourceNameTerminal.DataType, ResourceNameTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(ResourceNameTerminalIdentifier, resourceNameTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(resourceNameTunnel.GetInnerTerminal(borderNodeDiagram.Index), resourceName.Input, SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(resourceNameTunnel.GetInnerTerminal(callCaseDiagram.Index), resourceName.Input, SourceModelIdSource.KeepNone);
             // Constant with the Type Name
-            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, RefnumAttributes.GetRefnumUdrNamespace(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, typeName.Input, SourceModelIdSource.KeepNone); // Type Name
+            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, RefnumAttributes.GetRefnumUdrNamespace(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, typeName.Input, SourceModelIdSource.KeepNone); // Type Name
             // Constant with the Class Name
-            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, RefnumAttributes.GetRefnumUdrClass(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, className.Input, SourceModelIdSource.KeepNone); // Class Name
+            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, RefnumAttributes.GetRefnumUdrClass(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, className.Input, SourceModelIdSource.KeepNone); // Class Name
             // Constant True or False if the Class is an IVI Class or Standard UDR. 
-            WiringHelpers.WireTogether(Constant.Create(borderNodeDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionInTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClass.Input, SourceModelIdSource.KeepNone); // Is Class
+            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionInTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClass.Input, SourceModelIdSource.KeepNone); // Is Class
             // Associate Terminal Identifiers through a tunnel into the case that holds the call
             Tunnel driverSessionTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.Default, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, driverSessionTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(driverSessionTunnel.GetInnerTerminal(borderNodeDiagram.Index), driverSession.Input, SourceModelIdSource.KeepNone); // Driver Session
+            WiringHelpers.WireTogether(driverSessionTunnel.GetInnerTerminal(callCaseDiagram.Index), driverSession.Input, SourceModelIdSource.KeepNone); // Driver Session
             // Wire Refnum In and Out
-            WiringHelpers.WireTogether(innerHandleTunnel.GetInnerTerminal(borderNodeDiagram.Index), refNumIn.Input, SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(callCaseDiagram.Index), refNumIn.Input, SourceModelIdSource.KeepNone);
             // Session in and out share one refnum type here, so the by-reference parameter's
             // output feeds the output tunnel directly.
-            WiringHelpers.WireTogether(outerHandleTunnel.GetInnerTerminal(borderNodeDiagram.Index), refNumIn.Output, SourceModelIdSource.KeepNone); // Inputs and Outputs match when its a NewSession node.
+            WiringHelpers.WireTogether(sessionOutTunnel.GetInnerTerminal(callCaseDiagram.Index), refNumIn.Output, SourceModelIdSource.KeepNone); // Inputs and Outputs match when its a NewSession node.
             // Passthrough script error if it exists
             Terminal statusTerminal;
             // The native Int32 return and the incoming error are combined into one status that
             // leaves through the error output tunnel.
-            CompilationUtility.ScriptErrorCaseStructure(borderNodeDiagram, methodReturnTerminal.Output, innerStatusTunnel.GetInnerTerminal(borderNodeDiagram.Index), out statusTerminal);
+            CompilationUtility.ScriptErrorCaseStructure(callCaseDiagram, methodReturnTerminal.Output, statusInTunnel.GetInnerTerminal(callCaseDiagram.Index), out statusTerminal);
 
             // Route Status output to Tunnel
-            WiringHelpers.WireTogether(statusTerminal, outerStatusTunnel.GetInnerTerminal(borderNodeDiagram.Index), SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(statusTerminal, statusOutTunnel.GetInnerTerminal(callCaseDiagram.Index), SourceModelIdSource.KeepNone);
 
             return AsyncHelpers.CompletedTask;
         }

@@ -27,11 +27,11 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             if (!methodOutputTerminals.ContainsKey("MethodReturnedError") || !methodOutputTerminals.ContainsKey("UDR_Session") || !methodOutputTerminals.ContainsKey("MethodNodeError"))
                 return;
             Diagram diagram = methodOutputTerminals["UDR_Session"].MethodTerminal.ParentDiagram;
-            Diagram diagram1;
-            Diagram diagram2;
-            // The selector is True on an error, so the True frame (given first) is diagram2, which asks the
-            // driver for its error text, and the False frame is diagram1, used when there was no error.
-            CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out diagram2, out diagram1);
+            Diagram noErrorDiagram;
+            Diagram errorDiagram;
+            // The selector is True on an error, so the True frame (given first) is errorDiagram, which asks the
+            // driver for its error text, and the False frame is noErrorDiagram, used when there was no error.
+            CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out errorDiagram, out noErrorDiagram);
 
             Tunnel inErr = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
             Tunnel outStr = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, NITypes.String, NITypes.String);
@@ -39,7 +39,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.Replacing);
             // With no driver error the outgoing string is empty, and the select further down then
             // keeps the original source text.
-            WiringHelpers.WireTogether(Constant.Create(diagram1, string.Empty, NITypes.String).OutputTerminal, outStr.GetInnerTerminal(diagram1.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(noErrorDiagram, string.Empty, NITypes.String).OutputTerminal, outStr.GetInnerTerminal(noErrorDiagram.Index), SourceModelIdSource.Implicit);
 
             // Upstream errors reach the driver call through this tunnel, so a failing earlier step
             // stops the text lookup from running.
@@ -52,51 +52,51 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             builder.AddParameter(NativeMethodParameterType.CString, "prefix");
             builder.AddParameter(NativeMethodParameterType.CString, "errBuf");
             builder.AddParameter(NITypes.UInt32, "bufSize");
-            NIType pType = builder.CreateType();
-            CompilableDefinitionName methodNameX = ExtendedQualifiedNameHelper.CreateCompilableDefinitionName(NativeMethodType.GetExtendedQualifiedName(pType));
-            MethodCall methodCall = MethodCall.CreateWithErrorTerminals(diagram2, pType, methodNameX);
+            NIType errorMethodType = builder.CreateType();
+            CompilableDefinitionName compilableMethodName = ExtendedQualifiedNameHelper.CreateCompilableDefinitionName(NativeMethodType.GetExtendedQualifiedName(errorMethodType));
+            MethodCall methodCall = MethodCall.CreateWithErrorTerminals(errorDiagram, errorMethodType, compilableMethodName);
 
-            TerminalInfo udrSessionTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(0));
-            TerminalInfo isDriverTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(1));
-            TerminalInfo IviClassTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(2));
-            TerminalInfo errBufTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(3));
-            TerminalInfo bufSizeTerminal = methodCall.GetTerminalInfo(pType.GetParameters().ElementAt(4));
+            TerminalInfo udrSessionTerminal = methodCall.GetTerminalInfo(errorMethodType.GetParameters().ElementAt(0));
+            TerminalInfo isClassTerminal = methodCall.GetTerminalInfo(errorMethodType.GetParameters().ElementAt(1));
+            TerminalInfo IviClassTerminal = methodCall.GetTerminalInfo(errorMethodType.GetParameters().ElementAt(2));
+            TerminalInfo errBufTerminal = methodCall.GetTerminalInfo(errorMethodType.GetParameters().ElementAt(3));
+            TerminalInfo bufSizeTerminal = methodCall.GetTerminalInfo(errorMethodType.GetParameters().ElementAt(4));
             // The session reaches the driver call through a tunnel into the error frame.
             Tunnel inSession = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType);
             WiringHelpers.WireTogether(methodOutputTerminals["UDR_Session"].MethodTerminal, inSession.GetOuterTerminal(), SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(inSession.GetInnerTerminal(diagram2.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(inSession.GetInnerTerminal(errorDiagram.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
             // The flag is 1 for an IVI class and 0 for a specific driver, and this choice decides
             // how the name passed beside it is read.
-            WiringHelpers.WireTogether(Constant.Create(diagram2, (short)(UdrClassValidation.IsIviClass(udrClass) ? 1 : 0), NITypes.Int16).OutputTerminal, isDriverTerminal.Input, SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(Constant.Create(diagram2, udrClass.GetName(), NITypes.String).OutputTerminal, IviClassTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, (short)(UdrClassValidation.IsIviClass(udrClass) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, udrClass.GetName(), NITypes.String).OutputTerminal, IviClassTerminal.Input, SourceModelIdSource.Implicit);
 
 
             // The 512 spaces give the native call a writable buffer. The bufSize wired below comes
             // from the same string's Length, so the two values always match.
             string bufString = new string(' ', 512);
-            WiringHelpers.WireTogether(Constant.Create(diagram2, bufString, NITypes.String).OutputTerminal, errBufTerminal.Input, SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(Constant.Create(diagram2, (uint)bufString.Length, NITypes.UInt32).OutputTerminal, bufSizeTerminal.Input, SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(inErr.GetInnerTerminal(diagram2.Index), methodCall.ErrorInTerminal, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, bufString, NITypes.String).OutputTerminal, errBufTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, (uint)bufString.Length, NITypes.UInt32).OutputTerminal, bufSizeTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(inErr.GetInnerTerminal(errorDiagram.Index), methodCall.ErrorInTerminal, SourceModelIdSource.Implicit);
 
             // This writer and the reader below both take the same returned error. The reader
             // supplies the old source text and the writer stores the result back into it.
-            PropertyNode errTypeResolveProp = PropertyNode.Create(diagram, NITypes.Error, false);
+            PropertyNode sourceWriterProp = PropertyNode.Create(diagram, NITypes.Error, false);
             // The instance type stays fixed as the error cluster and is not pulled from the wire,
             // so the "source" item always resolves.
-            errTypeResolveProp.PullInstanceTypeFromConnectedTerminal = false;
-            errTypeResolveProp.AddPropertyItem(NIFieldAccessPolicies.Write, NITypes.String, "source");
-            WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, errTypeResolveProp.InstanceInTerminal);
+            sourceWriterProp.PullInstanceTypeFromConnectedTerminal = false;
+            sourceWriterProp.AddPropertyItem(NIFieldAccessPolicies.Write, NITypes.String, "source");
+            WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, sourceWriterProp.InstanceInTerminal);
 
-            PropertyNode errorCheckingProp = PropertyNode.Create(diagram, NITypes.Error, false);
-            errorCheckingProp.PullInstanceTypeFromConnectedTerminal = false;
-            errorCheckingProp.AddPropertyItem(NIFieldAccessPolicies.Read, NITypes.String, "source");
-            WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, errorCheckingProp.InstanceInTerminal);
+            PropertyNode sourceReaderProp = PropertyNode.Create(diagram, NITypes.Error, false);
+            sourceReaderProp.PullInstanceTypeFromConnectedTerminal = false;
+            sourceReaderProp.AddPropertyItem(NIFieldAccessPolicies.Read, NITypes.String, "source");
+            WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, sourceReaderProp.InstanceInTerminal);
 
             //The concatenate node to append <ERR> when needed
             ConcatenateStringsNode concNode = ConcatenateStringsNode.Create(diagram, 3);
-            WiringHelpers.WireTogether(errorCheckingProp.PropertyItems[0].Terminal, concNode.GetStringInTerminal(0));
+            WiringHelpers.WireTogether(sourceReaderProp.PropertyItems[0].Terminal, concNode.GetStringInTerminal(0));
             WiringHelpers.WireTogether(Constant.Create(diagram, "<ERR>", NITypes.String).OutputTerminal, concNode.GetStringInTerminal(1));
-            WiringHelpers.WireTogether(errBufTerminal.Output, outStr.GetInnerTerminal(diagram2.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(errBufTerminal.Output, outStr.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.Implicit);
             // The string from the case structure becomes the third piece, giving old source +
             // "<ERR>" + driver text.
             WiringHelpers.WireTogether(concNode.GetStringInTerminal(2), outStr.GetOuterTerminal(), SourceModelIdSource.Implicit);
@@ -108,13 +108,13 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // so "<ERR>" is added only when there is text to append.
             WiringHelpers.WireTogether(emptyStrPrim.OutputTerminal, errSelPrim.SelectTerminal);
 
-            WiringHelpers.WireTogether(errorCheckingProp.PropertyItems[0].Terminal, errSelPrim.TrueValueTerminal);
+            WiringHelpers.WireTogether(sourceReaderProp.PropertyItems[0].Terminal, errSelPrim.TrueValueTerminal);
             WiringHelpers.WireTogether(concNode.StringOutTerminal, errSelPrim.FalseValueTerminal);
-            WiringHelpers.WireTogether(errSelPrim.OutputTerminal, errTypeResolveProp.PropertyItems[0].Terminal);
+            WiringHelpers.WireTogether(errSelPrim.OutputTerminal, sourceWriterProp.PropertyItems[0].Terminal);
             // Later consumers of MethodReturnedError must read the rewritten error. For that
             // reason the terminal is swapped for the writer's output last, after all reads from
             // the old terminal have been wired.
-            methodOutputTerminals["MethodReturnedError"].MethodTerminal = errTypeResolveProp.InstanceOutTerminal;
+            methodOutputTerminals["MethodReturnedError"].MethodTerminal = sourceWriterProp.InstanceOutTerminal;
         }
     }
 }

@@ -65,7 +65,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                     var diagram = methodInputTerminals["Argument_Length"].ParentDiagram;
                     // This first call of the same method uses the current inputs, including the
                     // resolved session, to get the required length.
-                    var methodCallNode = (Node)MethodCall.CreateWithErrorTerminals(diagram, methodType, methodName.CreateCompilableDefinitionName());
+                    var methodCallNode = MethodCall.CreateWithErrorTerminals(diagram, methodType, methodName.CreateCompilableDefinitionName());
                     // Wire to Diagram
                     methodCallNode.InputTerminals.ForEach(terminal => { WiringHelpers.WireTogether(methodInputTerminals[terminal.Identifier], terminal); });
                     // The error and returned length of this first call replace "#ei" and

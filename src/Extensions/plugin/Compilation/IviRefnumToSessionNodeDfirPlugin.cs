@@ -70,9 +70,8 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         {
             get
             {
-                IEnumerable<DfirDependency> dependencies = _dependencies;
                 // Nodes built without dependencies report an empty sequence instead of null.
-                return dependencies ?? Enumerable.Empty<DfirDependency>();
+                return _dependencies ?? Enumerable.Empty<DfirDependency>();
             }
         }
 
@@ -133,14 +132,12 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 
         internal static IviRefnumToSessionNodeDfirPlugin Create(Diagram diagram)
         {
-            IviRefnumToSessionNodeDfirPlugin newNode = new IviRefnumToSessionNodeDfirPlugin(diagram, GetTerminalInfo());
-            return newNode;
+            return new IviRefnumToSessionNodeDfirPlugin(diagram, GetTerminalInfo());
         }
 
         internal static IviRefnumToSessionNodeDfirPlugin Create(Diagram diagram, NIType dataType, IEnumerable<DfirDependency> dependencies)
         {
-            IviRefnumToSessionNodeDfirPlugin newNode = new IviRefnumToSessionNodeDfirPlugin(diagram, GetTerminalInfo(), dataType, dependencies);
-            return newNode;
+            return new IviRefnumToSessionNodeDfirPlugin(diagram, GetTerminalInfo(), dataType, dependencies);
         }
 
         private static PluginNodeTerminalInfo GetTerminalInfo()
@@ -176,9 +173,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         /// <inheritdoc />
         protected override Node CopyNodeInto(Node newParentNode, NodeCopyInfo copyInfo)
         {
-            IviRefnumToSessionNodeDfirPlugin newNode =
-                new IviRefnumToSessionNodeDfirPlugin(newParentNode, this, copyInfo);
-            return newNode;
+            return new IviRefnumToSessionNodeDfirPlugin(newParentNode, this, copyInfo);
         }
 
         /// <inheritdoc />
@@ -221,40 +216,40 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
         /// <inheritdoc />
         public override Task DecomposeAsync(Diagram diagram, DecompositionTerminalAssociator terminalAssociator, ISemanticAnalysisTargetInfo targetInfo, CompileCancellationToken cancellationToken = default)
         {
-            Diagram diagram1;
-            Diagram diagram2;
-            // diagram1 runs when an error is already present and only passes the error and handle
-            // through. diagram2 calls the driver.
-            CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out diagram1, out diagram2);
+            Diagram errorDiagram;
+            Diagram callDiagram;
+            // errorDiagram runs when an error is already present and only passes the error and handle
+            // through. callDiagram calls the driver.
+            CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out errorDiagram, out callDiagram);
 
             Tunnel errOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
             Tunnel errInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
             Tunnel handleOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
             Tunnel handleInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
 
-            Terminal wireMeUp;
+            Terminal errorStatus;
             if (ErrorInTerminal.IsConnected)
             {
-                wireMeUp = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, errInTunnel.GetOuterTerminal(), null);
+                errorStatus = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, errInTunnel.GetOuterTerminal(), null);
             }
             else
             {
                 // An unwired error in is treated as a no-error cluster with code 0 and an empty
                 // source, so the driver call runs.
                 Terminal errorCluster = CompilationUtility.BundleError(diagram, 0, string.Empty, 0);
-                wireMeUp = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, errInTunnel.GetOuterTerminal(), errorCluster);
+                errorStatus = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, errInTunnel.GetOuterTerminal(), errorCluster);
             }
 
-            WiringHelpers.WireTogether(wireMeUp, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.Replacing);
+            WiringHelpers.WireTogether(errorStatus, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.Replacing);
 
             // error out is taken from the structure's outer tunnel, so both frames feed it.
             terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, errOutTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(errInTunnel.GetInnerTerminal(diagram1.Index), errOutTunnel.GetInnerTerminal(diagram1.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(errInTunnel.GetInnerTerminal(errorDiagram.Index), errOutTunnel.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.Implicit);
 
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, handleOutTunnel.GetOuterTerminal());
             // In the error frame the handle stays at the zero wired to handleInTunnel, so the
             // output is 0 when there is an upstream error.
-            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(diagram1.Index), handleOutTunnel.GetInnerTerminal(diagram1.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(errorDiagram.Index), handleOutTunnel.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.Implicit);
 
             NativeMethodTypeBuilder builder = CompilationUtility.CreateIviLvMethodInfo("IviLv_GetDriverSessionByName");
             builder.ReturnType = NITypes.Int32;
@@ -263,43 +258,43 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // This parameter is a pointer. The native call writes the session into it, and its
             // output terminal carries the result.
             builder.AddParameter(NITypes.UInt32.MakePointer(), "driver session");
-            NIType pType = builder.CreateType();
+            NIType methodType = builder.CreateType();
 
-            MethodCall wildcardCall = MethodCall.CreateNativeCallWithErrorTerminals(diagram2, pType);
-            // The terminals are refreshed before GetTerminalInfo so that each parameter of pType
+            MethodCall methodCall = MethodCall.CreateNativeCallWithErrorTerminals(callDiagram, methodType);
+            // The terminals are refreshed before GetTerminalInfo so that each parameter of methodType
             // has its own terminal to look up.
-            wildcardCall.UpdateTerminals();
+            methodCall.UpdateTerminals();
 
-            TerminalInfo udrSessionTerminal = wildcardCall.GetTerminalInfo(pType.GetParameters().ElementAt(0));
-            TerminalInfo isClassTerminal = wildcardCall.GetTerminalInfo(pType.GetParameters().ElementAt(1));
-            TerminalInfo driverSessionTerminal = wildcardCall.GetTerminalInfo(pType.GetParameters().ElementAt(2));
-            TerminalInfo returnTerminal = wildcardCall.GetTerminalInfo(pType.GetReturnType());
+            TerminalInfo udrSessionTerminal = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(0));
+            TerminalInfo isClassTerminal = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(1));
+            TerminalInfo driverSessionTerminal = methodCall.GetTerminalInfo(methodType.GetParameters().ElementAt(2));
+            TerminalInfo returnTerminal = methodCall.GetTerminalInfo(methodType.GetReturnType());
 
             // The flag is 1 for an IVI class refnum and 0 otherwise, and it tells the native side
             // how to read the name.
-            WiringHelpers.WireTogether(Constant.Create(diagram2, (short)(UdrClassValidation.IsIviClass(IviSessionTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(callDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.Implicit);
 
             // The same zero, through the handle tunnel, starts the pointer argument and feeds the
             // pass-through handle. Changing it changes both paths.
             Constant zeroConstant = Constant.Create(diagram, 0u, NITypes.UInt32);
-            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(diagram2.Index), driverSessionTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(callDiagram.Index), driverSessionTerminal.Input, SourceModelIdSource.Implicit);
             WiringHelpers.WireTogether(zeroConstant.OutputTerminal, handleInTunnel.GetOuterTerminal(), SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(handleOutTunnel.GetInnerTerminal(diagram2.Index), driverSessionTerminal.Output, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(handleOutTunnel.GetInnerTerminal(callDiagram.Index), driverSessionTerminal.Output, SourceModelIdSource.Implicit);
 
             // The refnum feeds the native "name" parameter through a tunnel.
             Tunnel sessionInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionTerminalIdentifier, sessionInTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(diagram2.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(callDiagram.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
 
-            Terminal errChanged;
+            Terminal errorOut;
             // The native Int32 return code is turned into an error merged with the incoming error,
             // and that result goes to error out from this frame.
             CompilationUtility.ScriptErrorCaseStructure(
-                diagram2,
+                callDiagram,
                 returnTerminal.Output,
-                errInTunnel.GetInnerTerminal(diagram2.Index),
-                out errChanged);
-            WiringHelpers.WireTogether(errChanged, errOutTunnel.GetInnerTerminal(diagram2.Index), SourceModelIdSource.Implicit);
+                errInTunnel.GetInnerTerminal(callDiagram.Index),
+                out errorOut);
+            WiringHelpers.WireTogether(errorOut, errOutTunnel.GetInnerTerminal(callDiagram.Index), SourceModelIdSource.Implicit);
 
             return AsyncHelpers.CompletedTask;
         }

@@ -359,16 +359,16 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             outputClassRefnumTunnel.GetInnerTerminal(newErrorDiagram.Index).WireTo(inputTypeTunnel.GetInnerTerminal(newErrorDiagram.Index));
             
             //create node
-            NativeMethodTypeBuilder iviNativeMehodTypeBuilder = CompilationUtility.CreateIviLvMethodInfo("IviLv_Upcast");
+            NativeMethodTypeBuilder iviNativeMethodTypeBuilder = CompilationUtility.CreateIviLvMethodInfo("IviLv_Upcast");
             // The native function returns an Int32 status; ScriptErrorCaseStructure below turns it
             // into an error cluster.
-            iviNativeMehodTypeBuilder.ReturnType = NITypes.Int32;
-            iviNativeMehodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "name");
+            iviNativeMethodTypeBuilder.ReturnType = NITypes.Int32;
+            iviNativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.CString, "name");
             // Parameter order here fixes the ElementAt indices read below: 0 name, 1 specific
             // refobj, 2 class refobj.
-            iviNativeMehodTypeBuilder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "specific refobj");
-            iviNativeMehodTypeBuilder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "class refobj");
-            NIType iviNativeMethodType = iviNativeMehodTypeBuilder.CreateType();
+            iviNativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "specific refobj");
+            iviNativeMethodTypeBuilder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "class refobj");
+            NIType iviNativeMethodType = iviNativeMethodTypeBuilder.CreateType();
             
             MethodCall iviNativeMethodCall =  MethodCall.CreateNativeCallWithErrorTerminals(newCallDiagram, iviNativeMethodType);
             // UpdateTerminals must run before GetTerminalInfo, because the parameter terminals do
@@ -379,23 +379,21 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             //Get the terminal for the return value.
             TerminalInfo iviNativeMethodReturnTerminal = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetReturnType());
             //Get the dfir terminals associated with the other parameters.
-            TerminalInfo iviMethodCallSpecificParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(0));
-            // Parameter 1 is the specific refobj and parameter 2 the class refobj, despite the
-            // local variable names.
-            TerminalInfo iviMethodCallClassParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(1));
-            TerminalInfo iviMethodCallTypeParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(2));
+            TerminalInfo iviMethodCallNameParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(0));
+            TerminalInfo iviMethodCallSpecificParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(1));
+            TerminalInfo iviMethodCallClassParam = iviNativeMethodCall.GetTerminalInfo(iviNativeMethodType.GetParameters().ElementAt(2));
 
             // The specific refnum input enters through one tunnel that feeds both parameter 0 and
             // parameter 1.
             Tunnel inputSpecificRefnumTunnel = booleanCase.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviSpecificRefnumTerminal.DataType, IviSpecificRefnumTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(IviSpecificRefnumTerminalIdentifier, inputSpecificRefnumTunnel.GetOuterTerminal());
+            inputSpecificRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallNameParam.Input);
             inputSpecificRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallSpecificParam.Input);
-            inputSpecificRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallClassParam.Input);
 
             // The class refobj is passed by pointer, so its input comes from the type tunnel and
             // its output carries the upcast refnum.
-            inputTypeTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallTypeParam.Input);
-            outputClassRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallTypeParam.Output);
+            inputTypeTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallClassParam.Input);
+            outputClassRefnumTunnel.GetInnerTerminal(newCallDiagram.Index).WireTo(iviMethodCallClassParam.Output);
             
             
             
