@@ -16,7 +16,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 {
     [Export(typeof(IUdrPropertyNodePostamble))]
     [PartMetadata("ExportIdentifier", "ProductLevel:Base")]
-    [UdrPropertyNodePreambleNamespace("Ivi")]
+    [UdrPropertyNodePreambleNamespace(IviRefnumInformation.UdrNamespace)]
     public class IviRefnumPostamble : IUdrPropertyNodePostamble
     {
         public void Decompose(NIType udrClass, IEnumerable<IUdrProperty> properties, NIType methodType,

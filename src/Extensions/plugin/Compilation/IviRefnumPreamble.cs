@@ -15,7 +15,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
     /// </summary>
     [Export(typeof(IUdrPropertyNodePreamble))]
     [PartMetadata("ExportIdentifier", "ProductLevel:Base")]
-    [UdrPropertyNodePreambleNamespace("Ivi")]
+    [UdrPropertyNodePreambleNamespace(IviRefnumInformation.UdrNamespace)]
     public class IviRefnumPreamble : IUdrPropertyNodePreamble
     {
         /// <summary>

@@ -18,7 +18,7 @@ using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.PlatformFramework;
 namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
 {
-    [UdrNamespace("Ivi")]
+    [UdrNamespace(IviRefnumInformation.UdrNamespace)]
     public class IviNameControlProvider : EditorNameControlProviderBase, IDisposable
     {
         private readonly Lazy<ImageSource> _openSessionImage = new Lazy<ImageSource>(() =>
@@ -130,7 +130,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             [SuppressMessage("Microsoft.Quality", "CA1309:UseOrdinalStringComparison", MessageId = "System.String.Equals(System.String,System.StringComparison)")]
             public bool Filter(string typeClass)
             {
-                if (string.IsNullOrEmpty(typeClass) || typeClass.Equals("IviDefault", StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrEmpty(typeClass) || typeClass.Equals(IviRefnumInformation.IviDefaultClassName, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -684,11 +684,11 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                             if (status == 0)
                             {
                                 StringBuilder sesionName = new StringBuilder(BufferLength);
-                                status = NativeMethods.IviLv_GetNameForSesn.Invoke(session, sesionName, 256ul);
+                                status = NativeMethods.IviLv_GetNameForSesn.Invoke(session, sesionName, BufferLength);
                                 if (status == 0)
                                 {
                                     StringBuilder originName = new StringBuilder(BufferLength);
-                                    status = NativeMethods.IviLv_GetOriginNameForSesn.Invoke(session, originName, 256ul);
+                                    status = NativeMethods.IviLv_GetOriginNameForSesn.Invoke(session, originName, BufferLength);
                                     if ((sesionName.Length != 0) && (originName.Length != 0) && (status == 0))
                                     {
                                         masterList.Add(new SessionTag(sesionName.ToString(), originName.ToString(), "", "", SessionTag.SessionResourceType.UNKNOWN, SessionTag.SessionResourceStatus.OPENED));
@@ -768,7 +768,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                 // Instrument classes that start with "ivi" or "ni" hide bus resources. No class
                 // and "IviDefault" show them anyway. The && binds tighter than ||, so the
                 // "IviDefault" check overrides the two before it.
-                showVISA = string.IsNullOrEmpty(instanceData.UdrClass) || !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals("IviDefault", StringComparison.OrdinalIgnoreCase);
+                showVISA = string.IsNullOrEmpty(instanceData.UdrClass) || !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals(IviRefnumInformation.IviDefaultClassName, StringComparison.OrdinalIgnoreCase);
                 if (showVISA)
                 {
                     try
@@ -815,7 +815,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                     //Suppress exceptions, do nothing.
                 }
 
-                showVISA = string.IsNullOrEmpty(instanceData.UdrClass) || !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals("IviDefault", StringComparison.OrdinalIgnoreCase);
+                showVISA = string.IsNullOrEmpty(instanceData.UdrClass) || !instanceData.UdrClass.StartsWith("ivi", StringComparison.OrdinalIgnoreCase) && !instanceData.UdrClass.StartsWith("ni", StringComparison.OrdinalIgnoreCase) || instanceData.UdrClass.Equals(IviRefnumInformation.IviDefaultClassName, StringComparison.OrdinalIgnoreCase);
                 if (showVISA)
                 {
                     try
@@ -866,7 +866,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         {
             get
             {
-                yield return "Ivi";
+                yield return IviRefnumInformation.UdrNamespace;
             }
         }
         /// <summary>

@@ -139,13 +139,13 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                     {
                         if (addSearchingForMore)
                         {
-                            context.Add(CreateIviSearchingCommand("loading more", containerCommand).SetParameter("loading more"));
+                            context.Add(CreateIviSearchingCommand(IviSelectorCommands.ResearchForMoreMessage, containerCommand).SetParameter(IviSelectorCommands.ResearchForMoreMessage));
                         }
                         else
                         {
                             // The removed id is built the same way as CreateIviSearchingCommand
                             // builds UniqueId: parent plus title.
-                            context.Remove(containerCommand.ToString() + "loading more");
+                            context.Remove(containerCommand.ToString() + IviSelectorCommands.ResearchForMoreMessage);
                         }
 
                         foreach (KeyValuePair<NIType, HashSet<NIType>> kvp in iviClassDictionary)

@@ -10,6 +10,7 @@ using NationalInstruments.Controls.SourceModel;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
 using NationalInstruments.Design;
+using NationalInstruments.Ivi.LabVIEW.Common;
 using NationalInstruments.MocCommon;
 using NationalInstruments.MocCommon.Design;
 using NationalInstruments.MocCommon.SourceModel;
@@ -80,7 +81,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             // Keeps only accessors in the "Ivi" UDR namespace whose element is not an input
             // terminal. ToArray evaluates the filter once, so callers can enumerate the result
             // again without rerunning the checks.
-            return selection.OfType<INameInstanceDataAccessor>().Where(vm => vm.InstanceData.UdrNamespace == "Ivi" && SupportsConfiguration(vm as IElementViewModel)).ToArray();
+            return selection.OfType<INameInstanceDataAccessor>().Where(vm => vm.InstanceData.UdrNamespace == IviRefnumInformation.UdrNamespace && SupportsConfiguration(vm as IElementViewModel)).ToArray();
         }
 
         /// <summary>
@@ -112,11 +113,11 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             // The placeholder class "IviDefault" keeps the generic "Select IVI Class" title. Any
             // other class name becomes the menu title, so a control of class "niDigital" shows
             // "niDigital".
-            if (currentSelection.Model is IONameControlModel && !((IONameControlModel)currentSelection.Model).UdrClass.Equals("IviDefault"))
+            if (currentSelection.Model is IONameControlModel && !((IONameControlModel)currentSelection.Model).UdrClass.Equals(IviRefnumInformation.IviDefaultClassName))
                 title = ((IONameControlModel)currentSelection.Model).UdrClass;
             // This is the same rule for constants. If the model is neither type, the generic title
             // stays.
-            if (currentSelection.Model is IONameConstant && !((IONameConstant)currentSelection.Model).UdrClass.Equals("IviDefault"))
+            if (currentSelection.Model is IONameConstant && !((IONameConstant)currentSelection.Model).UdrClass.Equals(IviRefnumInformation.IviDefaultClassName))
                 title = ((IONameConstant)currentSelection.Model).UdrClass;
             // The label is set as a side effect of the can-execute query, so the right-rail title
             // follows the selection each time the query runs.

@@ -148,7 +148,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         /// Built from the IviDefault qualified name, matching the dependency that Dependencies
         /// declares.
         /// </summary>
-        private static NIType _iviDefaultStubType = IviRefnumInformation.IviDefaultQualifiedName.CreateUserDefinedRefnumType("Ivi", RefnumOrTag.Refnum);
+        private static NIType _iviDefaultStubType = IviRefnumInformation.IviDefaultQualifiedName.CreateUserDefinedRefnumType(IviRefnumInformation.UdrNamespace, RefnumOrTag.Refnum);
 
         public static readonly PropertySymbol IviDefaultTypePropertySymbol = Element.ExposeStaticProperty<IviNode>(
             "IviDefaultType",

@@ -82,7 +82,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         /// </summary>
         /// <param name="elementCreateInfo">the element create information</param>
         /// <returns> the created IVI refnum to session node </returns>
-        [XmlParserFactoryMethod(ElementName, "http://www.ni.com/Ivi.LabVIEW.Extensions")]
+        [XmlParserFactoryMethod(ElementName, IviNamespaceSchema.ParsableNamespaceName)]
         public static IviRefnumToSessionNode Create(IElementCreateInfo elementCreateInfo)
         {
             // A null create info means a brand-new node rather than one parsed from a saved file.
@@ -120,7 +120,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         {
             // The name and namespace must match the factory attribute on Create, or saved nodes
             // will not load.
-            get { return XName.Get(ElementName, "http://www.ni.com/Ivi.LabVIEW.Extensions"); }
+            get { return XName.Get(ElementName, IviNamespaceSchema.ParsableNamespaceName); }
         }
 
         /// <summary>

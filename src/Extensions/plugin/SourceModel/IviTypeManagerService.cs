@@ -67,7 +67,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         {
             // Only Ivi refnums count, and the IviDefault class is skipped because it is the stub
             // every node starts with.
-            if(type.HasRefnumUdrNamespaceAttribute() && type.GetRefnumUdrNamespace() == "Ivi" && type.GetRefnumUdrClass() != "IviDefault")
+            if(type.HasRefnumUdrNamespaceAttribute() && type.GetRefnumUdrNamespace() == IviRefnumInformation.UdrNamespace && type.GetRefnumUdrClass() != IviRefnumInformation.IviDefaultClassName)
             {
                 var types = type.GetInterfaces();
                 // Only the first listed interface is treated as the parent; further interfaces are

@@ -93,7 +93,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         /// </summary>
         /// <param name="elementCreateInfo">the element create information.</param>
         /// <returns> the created IVI upcast node. </returns>
-        [XmlParserFactoryMethod(ElementName, "http://www.ni.com/Ivi.LabVIEW.Extensions")]
+        [XmlParserFactoryMethod(ElementName, IviNamespaceSchema.ParsableNamespaceName)]
         public static IviUpcastNode Create(IElementCreateInfo elementCreateInfo)
         {
             // Null means a new node is being placed rather than loaded from XML.
@@ -132,7 +132,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         {
             // Must stay identical to the element name and namespace in the factory attribute so
             // files round-trip.
-            get { return XName.Get(ElementName, "http://www.ni.com/Ivi.LabVIEW.Extensions"); }
+            get { return XName.Get(ElementName, IviNamespaceSchema.ParsableNamespaceName); }
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.source.IviSupport.Co
     /// Provides a String resource dictionary that describes the error codes for the IVI LabVIEW Extensions plug-in.
     /// </summary>
     [Export(typeof(IStringResourceProvider))]
-    [ExportMetadata("ResourceDictionary", "IviRefnumPlugin")]
+    [ExportMetadata("ResourceDictionary", IviDfirPluginErrorMessage.ResourceDictionaryName)]
     public sealed class IviRefnumErrorMessageProvider : IStringResourceProvider
     {
         /// <summary>
