@@ -72,7 +72,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Common
 
         #endregion Delegates
 
-        #region Fields (36)
+        #region Delegate Fields
 
         /// <summary>This delegate binds to ivilvlayer.IviLv_GetLvSessionList.</summary>
         public static readonly NativeMethods.IviLv_GetLvSessionListDelegate IviLv_GetLvSessionList;
@@ -85,7 +85,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Common
 
         /// <summary>This delegate binds to ivilvlayer.IviLv_GetOriginNameForSesn.</summary>
         public static readonly NativeMethods.IviLv_GetOriginNameForSesnDelegate IviLv_GetOriginNameForSesn;
-        #endregion Fields (36)
+        #endregion Delegate Fields
 
         #region Methods
 

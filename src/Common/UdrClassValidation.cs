@@ -60,7 +60,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Common
             var baseClass = specificRefnum.GetInterfaces().FirstOrDefault();
             // A type with no interfaces yields Unset from FirstOrDefault, which maps to an empty
             // name instead of a lookup on Unset.
-            if (baseClass == NationalInstruments.DataTypes.NIType.Unset)
+            if (baseClass == NIType.Unset)
             {
                 return string.Empty;
             }

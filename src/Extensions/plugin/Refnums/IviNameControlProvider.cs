@@ -44,7 +44,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         private bool _iviIniDisposed = false;
         private SafeIviIniHandle _iviIniHandle;
 
-        private Common.IVILVLayerWrapper _iviLvLayerManager = new NationalInstruments.Ivi.LabVIEW.Common.IVILVLayerWrapper();
+        private IVILVLayerWrapper _iviLvLayerManager = new IVILVLayerWrapper();
 
         private uint _modInstrHandle;
         private const string ModularInstrumentsDriver = "niModularInstrument";
@@ -499,20 +499,19 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         {
             lock (_sessionMasterListLock)
             {
-                List<SessionTag> fullList = new List<SessionTag>();
-                List<SessionTag> unfilteredList = new List<SessionTag>();
-                fullList = _sessionList.Where(s => ((s.ResourceStatus != SessionTag.SessionResourceStatus.DELETED) && (s.ResourceType == SessionTag.SessionResourceType.IVI))).ToList();
-                string NotNullFilterString = instanceData.UdrClass;
+                List<SessionTag> fullList = _sessionList.Where(s => ((s.ResourceStatus != SessionTag.SessionResourceStatus.DELETED) && (s.ResourceType == SessionTag.SessionResourceType.IVI))).ToList();
+                List<SessionTag> filteredList = new List<SessionTag>();
+                string filterString = instanceData.UdrClass;
 
-                if (string.IsNullOrEmpty(NotNullFilterString))
+                if (string.IsNullOrEmpty(filterString))
                 {
-                    unfilteredList = fullList;
+                    filteredList = fullList;
                 }
                 else
                 {
-                    unfilteredList.AddRange(fullList.Where(tag => tag.Filter(NotNullFilterString)));
+                    filteredList.AddRange(fullList.Where(tag => tag.Filter(filterString)));
                 }
-                iviFilterList = unfilteredList;
+                iviFilterList = filteredList;
             }
         }
 
@@ -521,21 +520,20 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         {
             lock (_sessionMasterListLock)
             {
-                List<SessionTag> fullList = new List<SessionTag>();
-                List<SessionTag> unfilteredList = new List<SessionTag>();
-                fullList = _sessionList.Where(s => ((s.ResourceStatus != SessionTag.SessionResourceStatus.DELETED) && (s.ResourceType == SessionTag.SessionResourceType.MI))).ToList();
-                string NotNullFilterString = instanceData.UdrClass;
+                List<SessionTag> fullList = _sessionList.Where(s => ((s.ResourceStatus != SessionTag.SessionResourceStatus.DELETED) && (s.ResourceType == SessionTag.SessionResourceType.MI))).ToList();
+                List<SessionTag> filteredList = new List<SessionTag>();
+                string filterString = instanceData.UdrClass;
 
-                if (string.IsNullOrEmpty(NotNullFilterString))
+                if (string.IsNullOrEmpty(filterString))
                 {
-                    unfilteredList = fullList;
+                    filteredList = fullList;
                 }
                 else
                 {
-                    unfilteredList.AddRange(fullList.Where(tag => tag.Filter(NotNullFilterString)));
+                    filteredList.AddRange(fullList.Where(tag => tag.Filter(filterString)));
                 }
               
-                miFilterList = unfilteredList;
+                miFilterList = filteredList;
             }
         }
 
@@ -634,7 +632,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                     // Class and prefix stay empty, so VISA entries are never selected by class
                     // filtering. They are included only by the showVISA check in
                     // GetResourcesAsync.
-                    candidateList.Add(new SessionTag(item.ToString(), item.ToString(), "", "", SessionTag.SessionResourceType.VISA, SessionTag.SessionResourceStatus.IDLE));
+                    candidateList.Add(new SessionTag(item, item, "", "", SessionTag.SessionResourceType.VISA, SessionTag.SessionResourceStatus.IDLE));
                 }
                 UpdateWithResourceTypeList(candidateList, SessionTag.SessionResourceType.VISA);
             }
@@ -683,15 +681,15 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                             // checked before each one. Only the sessions read so far are merged.
                             if (status == 0)
                             {
-                                StringBuilder sesionName = new StringBuilder(BufferLength);
-                                status = NativeMethods.IviLv_GetNameForSesn.Invoke(session, sesionName, BufferLength);
+                                StringBuilder sessionName = new StringBuilder(BufferLength);
+                                status = NativeMethods.IviLv_GetNameForSesn.Invoke(session, sessionName, BufferLength);
                                 if (status == 0)
                                 {
                                     StringBuilder originName = new StringBuilder(BufferLength);
                                     status = NativeMethods.IviLv_GetOriginNameForSesn.Invoke(session, originName, BufferLength);
-                                    if ((sesionName.Length != 0) && (originName.Length != 0) && (status == 0))
+                                    if ((sessionName.Length != 0) && (originName.Length != 0) && (status == 0))
                                     {
-                                        masterList.Add(new SessionTag(sesionName.ToString(), originName.ToString(), "", "", SessionTag.SessionResourceType.UNKNOWN, SessionTag.SessionResourceStatus.OPENED));
+                                        masterList.Add(new SessionTag(sessionName.ToString(), originName.ToString(), "", "", SessionTag.SessionResourceType.UNKNOWN, SessionTag.SessionResourceStatus.OPENED));
                                     }
                                 }
                             }

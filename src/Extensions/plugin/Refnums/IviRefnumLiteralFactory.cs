@@ -26,12 +26,12 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         /// <returns>The new literal.</returns>
         private static Literal CreateIviLiteral(ICreateLiteralContext context)
         {
-            IONameConstant ionameControl = CreateIONameConstant(context);
+            IONameConstant ionameConstant = CreateIONameConstant(context);
             // Unlike the panel control, the diagram constant shows its type.
-            ionameControl.ShowType = true;
-            ionameControl.Width = 120;
-            ionameControl.Height = 30;
-            return ionameControl;
+            ionameConstant.ShowType = true;
+            ionameConstant.Width = 120;
+            ionameConstant.Height = 30;
+            return ionameConstant;
         }
     }
     /// <summary>

@@ -91,9 +91,9 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             // update task returns at once.
             Envoy envoy = TargetScopeServiceHelpers.GetOwningTrueTargetScope(element)?.Envoy;
 
-            IReadOnlyDictionary<NIType, HashSet<NIType>> ivi_class_dict = envoy?.QueryService<IviTypeManagerService>().First()?.InheritanceDictionary;
+            IReadOnlyDictionary<NIType, HashSet<NIType>> iviClassDictionary = envoy?.QueryService<IviTypeManagerService>().First()?.InheritanceDictionary;
 
-            Task updateClassDict = UpdateClassDictionaryAsync(envoy, context, isContextMenu, ivi_class_dict);
+            Task updateClassDict = UpdateClassDictionaryAsync(envoy, context, isContextMenu, iviClassDictionary);
             // WhenAll is not awaited, so this method returns before discovery finishes while the
             // async update goes on refreshing the menu.
             Task.WhenAll(updateClassDict);

@@ -108,7 +108,6 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             if (currentSelection == null)
                 return false;
 
-            var p = parameter.Parameter;
             var title = IviSelectClassLabelTitle;
             // The placeholder class "IviDefault" keeps the generic "Select IVI Class" title. Any
             // other class name becomes the menu title, so a control of class "niDigital" shows
@@ -174,17 +173,17 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             var currentSelection = selection.FirstOrDefault();
             if(currentSelection != null)
             {
-                var udrName = currentSelection.Model as IONameControlModel;
-                var ionc = currentSelection.Model as IONameConstant;
+                var nameControl = currentSelection.Model as IONameControlModel;
+                var nameConstant = currentSelection.Model as IONameConstant;
 
                 // Both casts may yield null. targetScope is dereferenced below, so the parent
                 // scope must be an ITargetScope.
-                var targetScope = udrName?.ParentScope as ITargetScope ?? ionc?.ParentScope as ITargetScope;
+                var targetScope = nameControl?.ParentScope as ITargetScope ?? nameConstant?.ParentScope as ITargetScope;
 
-                // If the model is neither a control nor a constant, ionc is null and this line
+                // If the model is neither a control nor a constant, nameConstant is null and this line
                 // throws.
-                var transactionManager = udrName?.TransactionManager ?? ionc.TransactionManager;
-                var transactionString = udrName != null ? "Change IVI IONameControl UDR class and data type" : "Change IVI IONameConstant UDR class and data type";
+                var transactionManager = nameControl?.TransactionManager ?? nameConstant.TransactionManager;
+                var transactionString = nameControl != null ? "Change IVI IONameControl UDR class and data type" : "Change IVI IONameConstant UDR class and data type";
 
                 var p = parameter.Parameter;
                 if(p is NIType)
@@ -192,50 +191,49 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                     using (var transaction = transactionManager.BeginTransaction(transactionString))
                     {
                         var udr = ((NIType)p).GetTypeDefinitionQualifiedName();
-                        var selectedString = ((NIType)p).GetTypeDefinitionQualifiedName().Last;
+                        var newBaseName = ((NIType)p).GetTypeDefinitionQualifiedName().Last;
                         // The new data type is created from the UDR class that the target scope
                         // resolves for the full qualified name, not just its last segment.
                         var newDataType = targetScope.GetUdrClass(udr).CreateType();
 
-                        var newBaseName = selectedString;
-                        if(udrName != null)
+                        if(nameControl != null)
                         {
                             // Dependencies are set before DataType is assigned, so the element
                             // already references the type definition when the type changes.
-                            TypeDefinitionSupport.SetTypeDefinitionDependencies(newDataType, udrName);
-                            udrName.DataType = newDataType;
+                            TypeDefinitionSupport.SetTypeDefinitionDependencies(newDataType, nameControl);
+                            nameControl.DataType = newDataType;
                             // The panel control's base name follows the class name. Constants have
                             // no panel control and skip this step.
-                            udrName.ToPanelControl().BaseName = newBaseName;
+                            nameControl.ToPanelControl().BaseName = newBaseName;
                             // Classes that support channel expansion allow undefined and multiple names
                             if (AllowChannelExpansionSupport(newBaseName))
                             {
                                 // Channel-expansion classes default to undefined names allowed and
                                 // concatenated multiple selection. Every other class is reset to
                                 // neither, so switching class overwrites any earlier toggles.
-                                udrName.AllowUndefinedValues = true;
-                                udrName.MultipleSelectionMode = MultipleSelectionModes.ConcatenatedFormattedString;
+                                nameControl.AllowUndefinedValues = true;
+                                nameControl.MultipleSelectionMode = MultipleSelectionModes.ConcatenatedFormattedString;
                             }
                             else
                             {
-                                udrName.AllowUndefinedValues = false;
-                                udrName.MultipleSelectionMode = MultipleSelectionModes.None;
+                                nameControl.AllowUndefinedValues = false;
+                                nameControl.MultipleSelectionMode = MultipleSelectionModes.None;
                             }
                         }
-                        if(ionc != null)
+                        if(nameConstant != null)
                         {
-                            TypeDefinitionSupport.SetTypeDefinitionDependencies(newDataType, ionc);
-                            ionc.DataType = newDataType;
+                            TypeDefinitionSupport.SetTypeDefinitionDependencies(newDataType, nameConstant);
+                            nameConstant.DataType = newDataType;
                             // Classes that support channel expansion allow undefined and multiple names
                             if (AllowChannelExpansionSupport(newBaseName))
                             {
-                                ionc.AllowUndefinedValues = true;
-                                ionc.MultipleSelectionMode = MultipleSelectionModes.ConcatenatedFormattedString;
+                                nameConstant.AllowUndefinedValues = true;
+                                nameConstant.MultipleSelectionMode = MultipleSelectionModes.ConcatenatedFormattedString;
                             }
                             else
                             {
-                                ionc.AllowUndefinedValues = false;
-                                ionc.MultipleSelectionMode = MultipleSelectionModes.None;
+                                nameConstant.AllowUndefinedValues = false;
+                                nameConstant.MultipleSelectionMode = MultipleSelectionModes.None;
                             }
                         }
 
@@ -367,10 +365,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             CheckableCommandParameter.SetChecked(parameter, isChecked);
 
             // Check to see if class is included in list
-            if (AllowChannelExpansionSupport(udrClass))
-                return true;
-            else
-                return false;
+            return AllowChannelExpansionSupport(udrClass);
         }
 
         /// <summary>

@@ -47,10 +47,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
 
         private void AddTypesOnTargetToDictionary()
         {
-            var aeBase = (Element)AssociatedEnvoy;
+            var associatedElement = (Element)AssociatedEnvoy;
             // First() throws if the query returns no ITypeNotification; only a null envoy is
             // handled by the null-conditional.
-            ITypeNotification typeNotification = aeBase?.QueryService<ITypeNotification>().First();
+            ITypeNotification typeNotification = associatedElement?.QueryService<ITypeNotification>().First();
             var typesOnTarget = typeNotification?.TypesOnTarget?.Select(e => e.GetTypeFromSignatureCache());
             // No notification service or no type list means nothing is added and no error is
             // raised.
@@ -69,10 +69,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
             // every node starts with.
             if(type.HasRefnumUdrNamespaceAttribute() && type.GetRefnumUdrNamespace() == IviRefnumInformation.UdrNamespace && type.GetRefnumUdrClass() != IviRefnumInformation.IviDefaultClassName)
             {
-                var types = type.GetInterfaces();
+                var interfaces = type.GetInterfaces();
                 // Only the first listed interface is treated as the parent; further interfaces are
                 // ignored.
-                NIType baseNodeType = types.FirstOrDefault();
+                NIType baseNodeType = interfaces.FirstOrDefault();
                 // An interface becomes a key with an empty set the first time it is seen; seen
                 // again, it falls through and is added under its own parent.
                 if (type.IsInterface() && !_inheritanceDictionary.ContainsKey(type))
@@ -82,11 +82,11 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
                 }
                 if (!baseNodeType.IsUnset())
                 {
-                    if (_inheritanceDictionary.TryGetValue(baseNodeType, out var baseType))
+                    if (_inheritanceDictionary.TryGetValue(baseNodeType, out var derivedTypes))
                     {
                         // HashSet keeps a type listed once even though the target is scanned
                         // twice.
-                        baseType.Add(type);
+                        derivedTypes.Add(type);
                         return;
                     }
                     // The parent may not have been seen yet, so its key is created here with this

@@ -2,15 +2,12 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
 {
     using NationalInstruments.SourceModel;
     using NationalInstruments.SourceModel.Envoys;
-    using System.Windows.Media.TextFormatting;
 
     /// <summary>Instantiates IviTypeManagerService.</summary>
     [ExportEnvoyServiceFactory(typeof(IviTypeManagerService))]
     public class IviTypeManagerServiceFactory : EnvoyServiceFactory
     {
-        #region Methods (2)
-
-        // Protected Methods (2) 
+        #region Methods
 
         /// <summary>Determines whether the specified envoy is valid.</summary>
         /// <param name="envoy">Envoy instance to validate.</param>
