@@ -189,14 +189,7 @@ namespace NationalInstruments.Dfir
     /// <summary>Where a wire's source-model identity comes from.</summary>
     public enum SourceModelIdSource
     {
-        NoSourceModelId,
-        NewId,
-        TakeFromSink,
-        TakeFromSource,
-        KeepSource,
-        KeepNone,
-        Replacing,
-        Implicit
+        NoSourceModelId
     }
 
     public static class WiringHelpers
@@ -348,10 +341,7 @@ namespace NationalInstruments.Dfir
 
     public enum TunnelMode
     {
-        None,
-        LastValue,
-        Default,
-        Unwired
+        LastValue
     }
 
     /// <summary>Carries data across a structure's border: one outer terminal, one inner terminal in each frame.</summary>

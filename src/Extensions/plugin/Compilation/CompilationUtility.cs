@@ -70,9 +70,9 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // The selector is driven by "code != 0", so a code of 0 goes to the false frame and
             // the incoming error is passed through unchanged.
             var isNotZero = IsNotEqualTo0Primitive.Create (diagram);
-            var errorOutTunnel = caseStruct.CreateTunnel (Direction.Output, TunnelMode.None, NITypes.Error, NITypes.Error);
-            var errorInTunnel = caseStruct.CreateTunnel (Direction.Input, TunnelMode.None, NITypes.Error, NITypes.Error);
-            var errCodeTunnel = caseStruct.CreateTunnel (Direction.Input, TunnelMode.None, NITypes.Int32, NITypes.Int32);
+            var errorOutTunnel = caseStruct.CreateTunnel (Direction.Output, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            var errorInTunnel = caseStruct.CreateTunnel (Direction.Input, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            var errCodeTunnel = caseStruct.CreateTunnel (Direction.Input, TunnelMode.LastValue, NITypes.Int32, NITypes.Int32);
             // Only the false frame is wired directly from error in to error out; the true frame's
             // output comes from the property node below.
             WiringHelpers.WireTogether (errorInTunnel.GetInnerTerminal (falseDiag.Index), errorOutTunnel.GetInnerTerminal (falseDiag.Index), SourceModelIdSource.NoSourceModelId);
@@ -156,9 +156,9 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             if (errorIn == null) {
                 terminalAssociator.AssociateTerminalByIdentifier ("error in", errorOutProperty.InstanceInTerminal);
             } else {
-                WiringHelpers.WireTogether (errorIn, errorOutProperty.InstanceInTerminal, SourceModelIdSource.NewId);
+                WiringHelpers.WireTogether (errorIn, errorOutProperty.InstanceInTerminal, SourceModelIdSource.NoSourceModelId);
             }
-            WiringHelpers.WireTogether (errorOutProperty.InstanceOutTerminal, errorOutput, SourceModelIdSource.NewId);
+            WiringHelpers.WireTogether (errorOutProperty.InstanceOutTerminal, errorOutput, SourceModelIdSource.NoSourceModelId);
             return errTerminals [errStatusOffset];
         }
     }

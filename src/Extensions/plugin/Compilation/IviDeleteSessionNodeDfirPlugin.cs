@@ -267,8 +267,8 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             //Create Error Status Case Structure
             Diagram errTrueDiagram, errFalseDiagram;
             var errCaseStruct = CompilationUtility.CreateBooleanCaseStructure (diagram, out errTrueDiagram, out errFalseDiagram);
-            var errorOutTunnel = errCaseStruct.CreateTunnel (Direction.Output, TunnelMode.None, NITypes.Error, NITypes.Error);
-            var errorInTunnel = errCaseStruct.CreateTunnel (Direction.Input, TunnelMode.None, NITypes.Error, NITypes.Error);
+            var errorOutTunnel = errCaseStruct.CreateTunnel (Direction.Output, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            var errorInTunnel = errCaseStruct.CreateTunnel (Direction.Input, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
 
             Terminal errorStatus;
             // Calling GetErrorStatus without errorIn associates "error in" inside it. When the
@@ -282,7 +282,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             }
             // A true status selects the true frame, which skips the driver call and passes the
             // incoming error through.
-            WiringHelpers.WireTogether (errorStatus, errCaseStruct.Selector.GetOuterTerminal (0), SourceModelIdSource.NewId);
+            WiringHelpers.WireTogether (errorStatus, errCaseStruct.Selector.GetOuterTerminal (0), SourceModelIdSource.NoSourceModelId);
 
             //Associate Error Out Terminal
             terminalAssociator.AssociateTerminalByIdentifier (ErrorOutTerminalIdentifier, errorOutTunnel.GetOuterTerminal ());
@@ -304,7 +304,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 
             // The session input enters through a tunnel to the native call's name parameter, which
             // sits inside the case frame.
-            var sessionInTunnel = errCaseStruct.CreateTunnel (Direction.Input, TunnelMode.None, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
+            var sessionInTunnel = errCaseStruct.CreateTunnel (Direction.Input, TunnelMode.LastValue, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier (IviSessionTerminalIdentifier, sessionInTunnel.GetOuterTerminal ());
             WiringHelpers.WireTogether (sessionInTunnel.GetInnerTerminal (errFalseDiagram.Index), nameInfo.Input, SourceModelIdSource.NoSourceModelId);
             

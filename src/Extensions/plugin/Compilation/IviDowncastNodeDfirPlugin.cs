@@ -202,7 +202,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                 errorTerminal = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, errInTunnel.GetOuterTerminal(), defaultErrorTerminal);
             }
             //Wire the status to the case structure
-            WiringHelpers.WireTogether(errorTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.TakeFromSink);
+            WiringHelpers.WireTogether(errorTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.NoSourceModelId);
             // Wire the Output Error Cluster
             terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, errOutTunnel.GetOuterTerminal());
             // Wire the error out tunnel to the error in tunnel on the true case

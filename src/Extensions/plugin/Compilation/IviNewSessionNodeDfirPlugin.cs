@@ -348,25 +348,25 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 
             // Create the error status output tunnel.
             Tunnel statusOutTunnel = caseStructure.CreateTunnel(Direction.Output,
-                TunnelMode.Default,
+                TunnelMode.LastValue,
                 NITypes.Error,
                 NITypes.Error);
 
             // Create the error status input tunnel.
             Tunnel statusInTunnel = caseStructure.CreateTunnel(Direction.Input,
-                TunnelMode.Default,
+                TunnelMode.LastValue,
                 NITypes.Error,
                 NITypes.Error);
 
             // Create the session output tunnel.
             Tunnel sessionOutTunnel = caseStructure.CreateTunnel(Direction.Output,
-                TunnelMode.Default,
+                TunnelMode.LastValue,
                 IviSessionOutTerminal.DataType,
                 IviSessionOutTerminal.DataType);
 
             // Create the session input tunnel.
             Tunnel sessionInTunnel = caseStructure.CreateTunnel(Direction.Input,
-                TunnelMode.Default,
+                TunnelMode.LastValue,
                 IviSessionInTerminal.DataType,
                 IviSessionInTerminal.DataType);
 
@@ -385,15 +385,15 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             }
             // The error status selects the case, so IviLv_NewSession is reached only through the
             // case that holds the call.
-            WiringHelpers.WireTogether(errorStatusTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.KeepSource);
+            WiringHelpers.WireTogether(errorStatusTerminal, caseStructure.Selector.GetOuterTerminal(0), SourceModelIdSource.NoSourceModelId);
             terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, statusOutTunnel.GetOuterTerminal());
             // Create wire between the tunnels in the error case
-            WiringHelpers.WireTogether(statusInTunnel.GetInnerTerminal(errorCaseDiagram.Index), statusOutTunnel.GetInnerTerminal(errorCaseDiagram.Index), SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(statusInTunnel.GetInnerTerminal(errorCaseDiagram.Index), statusOutTunnel.GetInnerTerminal(errorCaseDiagram.Index), SourceModelIdSource.NoSourceModelId);
             // The node's session terminals map onto the outer side of the tunnels, so the caller's
             // wires land on the case structure after decomposition.
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionInTerminalIdentifier, sessionInTunnel.GetOuterTerminal());
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionOutTerminalIdentifier, sessionOutTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(errorCaseDiagram.Index), sessionOutTunnel.GetInnerTerminal(errorCaseDiagram.Index), SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(errorCaseDiagram.Index), sessionOutTunnel.GetInnerTerminal(errorCaseDiagram.Index), SourceModelIdSource.NoSourceModelId);
 
             #endregion Create Tunnels
 
@@ -424,24 +424,24 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             var methodReturnTerminal = methodCall.GetTerminalInfo(methodType.GetReturnType());
 
             // Associate Terminal Identifiers through a tunnel into the case that holds the call
-            Tunnel resourceNameTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.Default, ResourceNameTerminal.DataType, ResourceNameTerminal.DataType);
+            Tunnel resourceNameTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.LastValue, ResourceNameTerminal.DataType, ResourceNameTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(ResourceNameTerminalIdentifier, resourceNameTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(resourceNameTunnel.GetInnerTerminal(callCaseDiagram.Index), resourceName.Input, SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(resourceNameTunnel.GetInnerTerminal(callCaseDiagram.Index), resourceName.Input, SourceModelIdSource.NoSourceModelId);
             // Constant with the Type Name
-            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, RefnumAttributes.GetRefnumUdrNamespace(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, typeName.Input, SourceModelIdSource.KeepNone); // Type Name
+            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, RefnumAttributes.GetRefnumUdrNamespace(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, typeName.Input, SourceModelIdSource.NoSourceModelId); // Type Name
             // Constant with the Class Name
-            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, RefnumAttributes.GetRefnumUdrClass(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, className.Input, SourceModelIdSource.KeepNone); // Class Name
+            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, RefnumAttributes.GetRefnumUdrClass(IviSessionInTerminal.DataType), NITypes.String).OutputTerminal, className.Input, SourceModelIdSource.NoSourceModelId); // Class Name
             // Constant True or False if the Class is an IVI Class or Standard UDR. 
-            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionInTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClass.Input, SourceModelIdSource.KeepNone); // Is Class
+            WiringHelpers.WireTogether(Constant.Create(callCaseDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionInTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClass.Input, SourceModelIdSource.NoSourceModelId); // Is Class
             // Associate Terminal Identifiers through a tunnel into the case that holds the call
-            Tunnel driverSessionTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.Default, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
+            Tunnel driverSessionTunnel = caseStructure.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, driverSessionTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(driverSessionTunnel.GetInnerTerminal(callCaseDiagram.Index), driverSession.Input, SourceModelIdSource.KeepNone); // Driver Session
+            WiringHelpers.WireTogether(driverSessionTunnel.GetInnerTerminal(callCaseDiagram.Index), driverSession.Input, SourceModelIdSource.NoSourceModelId); // Driver Session
             // Wire Refnum In and Out
-            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(callCaseDiagram.Index), refNumIn.Input, SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(callCaseDiagram.Index), refNumIn.Input, SourceModelIdSource.NoSourceModelId);
             // Session in and out share one refnum type here, so the by-reference parameter's
             // output feeds the output tunnel directly.
-            WiringHelpers.WireTogether(sessionOutTunnel.GetInnerTerminal(callCaseDiagram.Index), refNumIn.Output, SourceModelIdSource.KeepNone); // Inputs and Outputs match when its a NewSession node.
+            WiringHelpers.WireTogether(sessionOutTunnel.GetInnerTerminal(callCaseDiagram.Index), refNumIn.Output, SourceModelIdSource.NoSourceModelId); // Inputs and Outputs match when its a NewSession node.
             // Passthrough script error if it exists
             Terminal statusTerminal;
             // The native Int32 return and the incoming error are combined into one status that
@@ -449,7 +449,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             CompilationUtility.ScriptErrorCaseStructure(callCaseDiagram, methodReturnTerminal.Output, statusInTunnel.GetInnerTerminal(callCaseDiagram.Index), out statusTerminal);
 
             // Route Status output to Tunnel
-            WiringHelpers.WireTogether(statusTerminal, statusOutTunnel.GetInnerTerminal(callCaseDiagram.Index), SourceModelIdSource.KeepNone);
+            WiringHelpers.WireTogether(statusTerminal, statusOutTunnel.GetInnerTerminal(callCaseDiagram.Index), SourceModelIdSource.NoSourceModelId);
 
             return AsyncHelpers.CompletedTask;
         }

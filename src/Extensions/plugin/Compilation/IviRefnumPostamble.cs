@@ -33,13 +33,13 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // driver for its error text, and the False frame is noErrorDiagram, used when there was no error.
             CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out errorDiagram, out noErrorDiagram);
 
-            Tunnel inErr = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
-            Tunnel outStr = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, NITypes.String, NITypes.String);
+            Tunnel inErr = structure.CreateTunnel(Direction.Input, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            Tunnel outStr = structure.CreateTunnel(Direction.Output, TunnelMode.LastValue, NITypes.String, NITypes.String);
 
-            WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.Replacing);
+            WiringHelpers.WireTogether(methodOutputTerminals["MethodReturnedError"].MethodTerminal, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.NoSourceModelId);
             // With no driver error the outgoing string is empty, and the select further down then
             // keeps the original source text.
-            WiringHelpers.WireTogether(Constant.Create(noErrorDiagram, string.Empty, NITypes.String).OutputTerminal, outStr.GetInnerTerminal(noErrorDiagram.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(noErrorDiagram, string.Empty, NITypes.String).OutputTerminal, outStr.GetInnerTerminal(noErrorDiagram.Index), SourceModelIdSource.NoSourceModelId);
 
             // Upstream errors reach the driver call through this tunnel, so a failing earlier step
             // stops the text lookup from running.
@@ -62,21 +62,21 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             TerminalInfo errBufTerminal = methodCall.GetTerminalInfo(errorMethodType.GetParameters().ElementAt(3));
             TerminalInfo bufSizeTerminal = methodCall.GetTerminalInfo(errorMethodType.GetParameters().ElementAt(4));
             // The session reaches the driver call through a tunnel into the error frame.
-            Tunnel inSession = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType);
-            WiringHelpers.WireTogether(methodOutputTerminals["UDR_Session"].MethodTerminal, inSession.GetOuterTerminal(), SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(inSession.GetInnerTerminal(errorDiagram.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
+            Tunnel inSession = structure.CreateTunnel(Direction.Input, TunnelMode.LastValue, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType, methodOutputTerminals["UDR_Session"].MethodTerminal.DataType);
+            WiringHelpers.WireTogether(methodOutputTerminals["UDR_Session"].MethodTerminal, inSession.GetOuterTerminal(), SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(inSession.GetInnerTerminal(errorDiagram.Index), udrSessionTerminal.Input, SourceModelIdSource.NoSourceModelId);
             // The flag is 1 for an IVI class and 0 for a specific driver, and this choice decides
             // how the name passed beside it is read.
-            WiringHelpers.WireTogether(Constant.Create(errorDiagram, (short)(UdrClassValidation.IsIviClass(udrClass) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(Constant.Create(errorDiagram, udrClass.GetName(), NITypes.String).OutputTerminal, IviClassTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, (short)(UdrClassValidation.IsIviClass(udrClass) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, udrClass.GetName(), NITypes.String).OutputTerminal, IviClassTerminal.Input, SourceModelIdSource.NoSourceModelId);
 
 
             // The 512 spaces give the native call a writable buffer. The bufSize wired below comes
             // from the same string's Length, so the two values always match.
             string bufString = new string(' ', 512);
-            WiringHelpers.WireTogether(Constant.Create(errorDiagram, bufString, NITypes.String).OutputTerminal, errBufTerminal.Input, SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(Constant.Create(errorDiagram, (uint)bufString.Length, NITypes.UInt32).OutputTerminal, bufSizeTerminal.Input, SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(inErr.GetInnerTerminal(errorDiagram.Index), methodCall.ErrorInTerminal, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, bufString, NITypes.String).OutputTerminal, errBufTerminal.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(Constant.Create(errorDiagram, (uint)bufString.Length, NITypes.UInt32).OutputTerminal, bufSizeTerminal.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(inErr.GetInnerTerminal(errorDiagram.Index), methodCall.ErrorInTerminal, SourceModelIdSource.NoSourceModelId);
 
             // This writer and the reader below both take the same returned error. The reader
             // supplies the old source text and the writer stores the result back into it.
@@ -96,10 +96,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             ConcatenateStringsNode concNode = ConcatenateStringsNode.Create(diagram, 3);
             WiringHelpers.WireTogether(sourceReaderProp.PropertyItems[0].Terminal, concNode.GetStringInTerminal(0));
             WiringHelpers.WireTogether(Constant.Create(diagram, "<ERR>", NITypes.String).OutputTerminal, concNode.GetStringInTerminal(1));
-            WiringHelpers.WireTogether(errBufTerminal.Output, outStr.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(errBufTerminal.Output, outStr.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.NoSourceModelId);
             // The string from the case structure becomes the third piece, giving old source +
             // "<ERR>" + driver text.
-            WiringHelpers.WireTogether(concNode.GetStringInTerminal(2), outStr.GetOuterTerminal(), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(concNode.GetStringInTerminal(2), outStr.GetOuterTerminal(), SourceModelIdSource.NoSourceModelId);
 
             SelectPrimitive errSelPrim = SelectPrimitive.Create(diagram);
             IsEmptyStringOrPathPrimitive emptyStrPrim = IsEmptyStringOrPathPrimitive.Create(diagram);

@@ -222,10 +222,10 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             // through. callDiagram calls the driver.
             CaseStructure structure = CompilationUtility.CreateBooleanCaseStructure(diagram, out errorDiagram, out callDiagram);
 
-            Tunnel errOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
-            Tunnel errInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, NITypes.Error, NITypes.Error);
-            Tunnel handleOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
-            Tunnel handleInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
+            Tunnel errOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            Tunnel errInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.LastValue, NITypes.Error, NITypes.Error);
+            Tunnel handleOutTunnel = structure.CreateTunnel(Direction.Output, TunnelMode.LastValue, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
+            Tunnel handleInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviSessionHandleTerminal.DataType, IviSessionHandleTerminal.DataType);
 
             Terminal errorStatus;
             if (ErrorInTerminal.IsConnected)
@@ -240,16 +240,16 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                 errorStatus = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, errInTunnel.GetOuterTerminal(), errorCluster);
             }
 
-            WiringHelpers.WireTogether(errorStatus, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.Replacing);
+            WiringHelpers.WireTogether(errorStatus, structure.Selector.GetOuterTerminal(0), SourceModelIdSource.NoSourceModelId);
 
             // error out is taken from the structure's outer tunnel, so both frames feed it.
             terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, errOutTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(errInTunnel.GetInnerTerminal(errorDiagram.Index), errOutTunnel.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(errInTunnel.GetInnerTerminal(errorDiagram.Index), errOutTunnel.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.NoSourceModelId);
 
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionHandleTerminalIdentifier, handleOutTunnel.GetOuterTerminal());
             // In the error frame the handle stays at the zero wired to handleInTunnel, so the
             // output is 0 when there is an upstream error.
-            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(errorDiagram.Index), handleOutTunnel.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(errorDiagram.Index), handleOutTunnel.GetInnerTerminal(errorDiagram.Index), SourceModelIdSource.NoSourceModelId);
 
             NativeMethodTypeBuilder builder = CompilationUtility.CreateIviLvMethodInfo("IviLv_GetDriverSessionByName");
             builder.ReturnType = NITypes.Int32;
@@ -272,19 +272,19 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
 
             // The flag is 1 for an IVI class refnum and 0 otherwise, and it tells the native side
             // how to read the name.
-            WiringHelpers.WireTogether(Constant.Create(callDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(Constant.Create(callDiagram, (short)(UdrClassValidation.IsIviClass(IviSessionTerminal.DataType) ? 1 : 0), NITypes.Int16).OutputTerminal, isClassTerminal.Input, SourceModelIdSource.NoSourceModelId);
 
             // The same zero, through the handle tunnel, starts the pointer argument and feeds the
             // pass-through handle. Changing it changes both paths.
             Constant zeroConstant = Constant.Create(diagram, 0u, NITypes.UInt32);
-            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(callDiagram.Index), driverSessionTerminal.Input, SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(zeroConstant.OutputTerminal, handleInTunnel.GetOuterTerminal(), SourceModelIdSource.Implicit);
-            WiringHelpers.WireTogether(handleOutTunnel.GetInnerTerminal(callDiagram.Index), driverSessionTerminal.Output, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(handleInTunnel.GetInnerTerminal(callDiagram.Index), driverSessionTerminal.Input, SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(zeroConstant.OutputTerminal, handleInTunnel.GetOuterTerminal(), SourceModelIdSource.NoSourceModelId);
+            WiringHelpers.WireTogether(handleOutTunnel.GetInnerTerminal(callDiagram.Index), driverSessionTerminal.Output, SourceModelIdSource.NoSourceModelId);
 
             // The refnum feeds the native "name" parameter through a tunnel.
-            Tunnel sessionInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.Unwired, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
+            Tunnel sessionInTunnel = structure.CreateTunnel(Direction.Input, TunnelMode.LastValue, IviSessionTerminal.DataType, IviSessionTerminal.DataType);
             terminalAssociator.AssociateTerminalByIdentifier(IviSessionTerminalIdentifier, sessionInTunnel.GetOuterTerminal());
-            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(callDiagram.Index), udrSessionTerminal.Input, SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(sessionInTunnel.GetInnerTerminal(callDiagram.Index), udrSessionTerminal.Input, SourceModelIdSource.NoSourceModelId);
 
             Terminal errorOut;
             // The native Int32 return code is turned into an error merged with the incoming error,
@@ -294,7 +294,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                 returnTerminal.Output,
                 errInTunnel.GetInnerTerminal(callDiagram.Index),
                 out errorOut);
-            WiringHelpers.WireTogether(errorOut, errOutTunnel.GetInnerTerminal(callDiagram.Index), SourceModelIdSource.Implicit);
+            WiringHelpers.WireTogether(errorOut, errOutTunnel.GetInnerTerminal(callDiagram.Index), SourceModelIdSource.NoSourceModelId);
 
             return AsyncHelpers.CompletedTask;
         }

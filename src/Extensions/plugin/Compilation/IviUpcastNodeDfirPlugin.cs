@@ -342,7 +342,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
                 errorStatus = CompilationUtility.GetErrorStatus(diagram, terminalAssociator, inputErrorTunnel.GetOuterTerminal(), errorBundle);
             }
             //route errorStatus to selector
-            WiringHelpers.WireTogether(errorStatus, booleanCase.Selector.GetOuterTerminal(0), SourceModelIdSource.TakeFromSource);
+            WiringHelpers.WireTogether(errorStatus, booleanCase.Selector.GetOuterTerminal(0), SourceModelIdSource.NoSourceModelId);
             
             //associate output error terminal in parent case to "ErrorOutTerminalIdentifier"
             terminalAssociator.AssociateTerminalByIdentifier(ErrorOutTerminalIdentifier, outputErrorTunnel.GetOuterTerminal());
