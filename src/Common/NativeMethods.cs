@@ -75,16 +75,16 @@ namespace NationalInstruments.Ivi.LabVIEW.Common
         #region Delegate Fields
 
         /// <summary>This delegate binds to ivilvlayer.IviLv_GetLvSessionList.</summary>
-        public static readonly NativeMethods.IviLv_GetLvSessionListDelegate IviLv_GetLvSessionList;
+        public static readonly IviLv_GetLvSessionListDelegate IviLv_GetLvSessionList;
 
         /// <summary>This delegate binds to ivilvlayer.IviLv_GetLvSessionListSize.</summary>
-        public static readonly NativeMethods.IviLv_GetLvSessionListSizeDelegate IviLv_GetLvSessionListSize;
+        public static readonly IviLv_GetLvSessionListSizeDelegate IviLv_GetLvSessionListSize;
 
         /// <summary>This delegate binds to ivilvlayer.IviLv_GetNameForSesn.</summary>
-        public static readonly NativeMethods.IviLv_GetNameForSesnDelegate IviLv_GetNameForSesn;
+        public static readonly IviLv_GetNameForSesnDelegate IviLv_GetNameForSesn;
 
         /// <summary>This delegate binds to ivilvlayer.IviLv_GetOriginNameForSesn.</summary>
-        public static readonly NativeMethods.IviLv_GetOriginNameForSesnDelegate IviLv_GetOriginNameForSesn;
+        public static readonly IviLv_GetOriginNameForSesnDelegate IviLv_GetOriginNameForSesn;
         #endregion Delegate Fields
 
         #region Methods
@@ -290,21 +290,21 @@ namespace NationalInstruments.Ivi.LabVIEW.Common
                 {
                     // Each entry point is bound separately, so if one is missing, only it and
                     // those after it stay null.
-                    IviLv_GetLvSessionList = _iviLvLayer.LoadFunction<NativeMethods.IviLv_GetLvSessionListDelegate>("IviLv_GetLvSessionList");
+                    IviLv_GetLvSessionList = _iviLvLayer.LoadFunction<IviLv_GetLvSessionListDelegate>("IviLv_GetLvSessionList");
                 }
                 // The static fields start out null in the static constructor, so these checks
                 // always pass on the first run.
                 if (IviLv_GetLvSessionListSize == null)
                 {
-                    IviLv_GetLvSessionListSize = _iviLvLayer.LoadFunction<NativeMethods.IviLv_GetLvSessionListSizeDelegate>("IviLv_GetLvSessionListSize");
+                    IviLv_GetLvSessionListSize = _iviLvLayer.LoadFunction<IviLv_GetLvSessionListSizeDelegate>("IviLv_GetLvSessionListSize");
                 }
                 if (IviLv_GetNameForSesn == null)
                 {
-                    IviLv_GetNameForSesn = _iviLvLayer.LoadFunction<NativeMethods.IviLv_GetNameForSesnDelegate>("IviLv_GetNameForSesn");
+                    IviLv_GetNameForSesn = _iviLvLayer.LoadFunction<IviLv_GetNameForSesnDelegate>("IviLv_GetNameForSesn");
                 }
                 if (IviLv_GetOriginNameForSesn == null)
                 {
-                    IviLv_GetOriginNameForSesn = _iviLvLayer.LoadFunction<NativeMethods.IviLv_GetOriginNameForSesnDelegate>("IviLv_GetOriginNameForSesn");
+                    IviLv_GetOriginNameForSesn = _iviLvLayer.LoadFunction<IviLv_GetOriginNameForSesnDelegate>("IviLv_GetOriginNameForSesn");
                 }
             }
             catch (Exception)

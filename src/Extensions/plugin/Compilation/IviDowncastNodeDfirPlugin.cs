@@ -221,7 +221,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Compilation
             builder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "class refobj");
             builder.AddParameter(NativeMethodParameterType.AdaptToTypePointerToHandle, "specific refobj");
             var methodType = builder.CreateType();
-            var methodCall = Dfir.MethodCall.CreateNativeCallWithErrorTerminals(falseDiagram, methodType);
+            var methodCall = MethodCall.CreateNativeCallWithErrorTerminals(falseDiagram, methodType);
             methodCall.UpdateTerminals();
 
             //Wire the necessary inputs to the method and correctly set up the associations

@@ -41,7 +41,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         private readonly object _sessionMasterListLock = new object();
         private readonly object _sessionFilterListLock = new object();
 
-        private bool _iviIniDisposed = false;
+        private bool _disposed = false;
         private SafeIviIniHandle _iviIniHandle;
 
         private IVILVLayerWrapper _iviLvLayerManager = new IVILVLayerWrapper();
@@ -96,7 +96,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                 }
             };
 
-        private NationalInstruments.SystemApi.Hardware.HardwareManager _hardwareManager;
+        private HardwareManager _hardwareManager;
 
         private const int NIModularInstrumentAttributeDeviceName = 0;
         private const int NIModularInstrumentAttributeSpecificDriverPrefix = 4;
@@ -907,7 +907,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            if (_iviIniDisposed)
+            if (_disposed)
             {
                 return;
             }
@@ -928,7 +928,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
                 NativeMethods.niModInst_CloseInstalledDevicesSession(_modInstrHandle);
                 _modInstrHandle = 0;
             }
-            _iviIniDisposed = true;
+            _disposed = true;
         }
 
         //------------------------------------------ VISA Discovery -----------------------------------------------
@@ -972,7 +972,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             ClearAllCachedResources();
         }
 
-        private void HardwareManager_ItemAddedOrRemoved(object sender, NationalInstruments.SystemApi.Hardware.HardwareItemEventArgs args)
+        private void HardwareManager_ItemAddedOrRemoved(object sender, HardwareItemEventArgs args)
         {
             if (!string.IsNullOrEmpty(GetVisaString(args.Item, AttributeTag.DriverItemName0)))
             {
@@ -980,7 +980,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
             }
         }
 
-        private void HardwareManager_ItemChanged(object sender, NationalInstruments.SystemApi.Hardware.HardwareItemChangedEventArgs args)
+        private void HardwareManager_ItemChanged(object sender, HardwareItemChangedEventArgs args)
         {
             // Only a change to the VISA resource name or user alias clears the cache, since those
             // are the only fields shown.

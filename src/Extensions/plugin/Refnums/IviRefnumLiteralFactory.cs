@@ -38,7 +38,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
     /// Loader for adding functions to the BD palette
     /// </summary>
     [ExportPaletteLoader("Diagram")]
-    [PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.Shared)]
+    [PartCreationPolicy(CreationPolicy.Shared)]
     [PartMetadata("ExportIdentifier", "ProductLevel:Base")]
     [PartMetadata("RootContainer", "")]
     [BindsToKeyword("NativeTarget")]
@@ -59,7 +59,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.Refnums
     /// Loader for adding functions to the FP palette
     /// </summary>
     [ExportPaletteLoader("Panel")]
-    [PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.Shared)]
+    [PartCreationPolicy(CreationPolicy.Shared)]
     [PartMetadata("ExportIdentifier", "ProductLevel:Base")]
     [PartMetadata("RootContainer", "")]
     [BindsToKeyword("NativeTarget")]

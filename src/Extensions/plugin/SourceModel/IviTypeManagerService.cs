@@ -24,7 +24,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         /// Readers get the live dictionary; its sets stay mutable and keep changing while discovery
         /// runs, so copy before iterating across awaits.
         /// </summary>
-        public System.Collections.Generic.IReadOnlyDictionary<NIType, System.Collections.Generic.HashSet<NIType>> InheritanceDictionary
+        public IReadOnlyDictionary<NIType, HashSet<NIType>> InheritanceDictionary
         {
             get{return _inheritanceDictionary;}
         }
@@ -33,7 +33,7 @@ namespace NationalInstruments.Ivi.LabVIEW.Extensions.plugin.SourceModel
         /// been rebuilt from the full type list.
         /// </summary>
         public bool DiscoveryComplete { get; private set; }
-        protected override void OnModelLoaded(NationalInstruments.SourceModel.Envoys.Envoy associatedEnvoy)
+        protected override void OnModelLoaded(Envoy associatedEnvoy)
         {
             //Always call the base implementation first.
             base.OnModelLoaded(associatedEnvoy);
